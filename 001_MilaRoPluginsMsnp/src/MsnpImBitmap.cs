@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Generic;
+
+namespace MilaRo.Plugins.Msnp {
+    /// <summary>
+    /// Each permission flag is stored as its own relation entry.
+    /// </summary>
+    public class MsnpImBitmap : MsnpRelationObject {
+        public MsnpImBitmap() : base() { }
+        public MsnpImBitmap(string name) : base(name) { }
+
+        public override MsnpObjectTypes MsnpType {
+            get {
+                return MsnpObjectTypes.ImBitmap;
+            }
+        }
+
+        /// <summary>
+        /// Splits combined flags so each one is added separately, e.g. "a,b" gives two literals and
+        /// two local entries.
+        /// </summary>
+        public void Add(MsnpImBitmapData data) {
+            string raw = data.ToString();
+            foreach (string flag in raw.Split(',')) {
+                string tmp = flag.Trim();
+
+                // None and Default are not flags and are never sent.
+                if (tmp.ToLower() == "none" || tmp.ToLower() == "default") continue;
+
+                AddLiteral(tmp);
+
+                if (!IsAttached) {
+                    MsnpRelationEntry relation = new MsnpRelationEntry();
+                    MsnpImBitmapData bitmapData = new MsnpImBitmapData();
+                    bitmapData.ACL = (MsnpImBitmapType)Enum.Parse(typeof(MsnpImBitmapType), tmp.Trim(), true);
+                    relation.Data = bitmapData;
+
+                    myEntries.Add(relation);
+                }
+            }
+        }
+
+        public void Remove(MsnpImBitmapData data) {
+            // Removes "none, " and "default, " prefixes before sending.
+            DeleteLiteral(data.ToString().Replace("none, ", "").Replace("default, ", ""));
+
+            if (!IsAttached) {
+                MsnpRelationEntry relation =
+                    myEntries.Find(delegate(MsnpRelationEntry item) {
+                    // Bitmap entries are compared by exact flag value; other entries are compared
+                    // by text.
+                    if (item.Data is MsnpImBitmapData) {
+                        return ((MsnpImBitmapData)item.Data).ACL == data.ACL;
+                    } else {
+                        return item.Data.ToString() == data.ToString();
+                    }
+                });
+
+                if (relation != null) {
+                    myEntries.Remove(relation);
+                }
+            }
+        }
+
+        public void Add(MsnpImBitmap imbitmap) {
+            // The referenced bitmap is registered before the reference is added.
+            SendObjectRegister(imbitmap);
+            Add(imbitmap.ToString());
+            if (!IsAttached) {
+                MsnpRelationEntry relation = new MsnpRelationEntry();
+                relation.Data = imbitmap;
+                relation.Type = "indirect";
+                myEntries.Add(relation);
+            }
+        }
+
+        public void Remove(MsnpImBitmap imbitmap) {
+            Delete(imbitmap.ToString());
+            if (!IsAttached) {
+                MsnpRelationEntry relation =
+                    myEntries.Find(delegate(MsnpRelationEntry item) {
+                    return item.Data != null && item.Data.ToString() == imbitmap.ToString();
+                });
+
+                if (relation != null) {
+                    myEntries.Remove(relation);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The flag data is the first child element of each cached item.
+        /// </summary>
+        protected override IRelationObjectData CreateDataInstance(System.Xml.XmlElement item) {
+            MsnpImBitmapData imbd = new MsnpImBitmapData(item.ChildNodes[0] as System.Xml.XmlElement);
+            return imbd;
+        }   }
+}
