@@ -161,28 +161,6 @@ namespace MilaRo.Plugins.Msnp
     }
 
     /// <summary>
-    ///  Simple Enum telling if this Expr object is of RegEx, Glob, or Literal.
-    /// </summary>
-
-    public enum ExprType
-    {
-        Glob,
-        Literal,
-        Sre,
-        Ere
-    }
-
-    public enum ExprModifier
-    {
-        Ignorecase,
-        Newline,
-        Inverse,
-        Body,
-        Header,
-        FileName
-    }
-
-    /// <summary>
     /// January is zero, one less than DateTime.Month.
     /// </summary>
     public enum Month

@@ -2,8 +2,6 @@ using System;
 using System.Xml;
 using System.Collections.Generic;
 
-using MilaRo.Proxy;
-
 namespace MilaRo.Plugins.Msnp {
     /// <summary>
     /// A profile, contact or user. Setters send a modify command and update the field only in the

@@ -58,7 +58,7 @@ namespace MilaRo.Plugins.Msnp
                 // Only waits; it does not guard the read, and an index equal to Count still
                 // throws.
                 if (myItems.Count < index)
-                    Thread.Sleep(500);
+                    System.Threading.Thread.Sleep(500);
 
                 return myItems[index];
             }

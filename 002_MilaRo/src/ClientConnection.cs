@@ -40,8 +40,8 @@ namespace MilaRo
 		private object myRequestLock = new object();
 		string myRemoteHost;
 		int myRemotePort;
-		Thread myWorker;
-		Thread myDispatcher;
+		System.Threading.Thread myWorker;
+		System.Threading.Thread myDispatcher;
 		TcpClient myClient;
 		string myUsername;
 		string myPassword;
@@ -213,7 +213,7 @@ namespace MilaRo
 			// Connect...
 			myClient = new TcpClient(RemoteHost, RemotePort);
 			// Start-up communications thread
-			myWorker = new Thread(this._WorkerProc);
+			myWorker = new System.Threading.Thread(this._WorkerProc);
 			myWorker.Name = "Connection Thread " + RemoteHost + ":" + RemotePort.ToString();
 			myWorker.Start();
 			// Greet the server, negotiate auth as necessary...
@@ -259,7 +259,7 @@ namespace MilaRo
 				// Aborting the worker runs its finally block, which clears myWorker. That is why
 				// it is tested again before Join.
 				myWorker.Abort();
-				Thread.MemoryBarrier();
+				System.Threading.Thread.MemoryBarrier();
 				if (myWorker != null)
 				{
 					myWorker.Join();
@@ -401,7 +401,7 @@ namespace MilaRo
 						}
 					}
 				}
-				Thread.Sleep(10);
+				System.Threading.Thread.Sleep(10);
 			}
 			if (myConnectionException != null)
 			{
@@ -421,15 +421,15 @@ namespace MilaRo
 			System.DateTime recvEnd = System.DateTime.Now.AddSeconds(INTERNAL_TIMEOUT);
 			while (System.DateTime.Now < recvEnd && myConnectionException == null)
 			{
-				Thread.Sleep(10);
-				// The first 10 bytes must read "milaro" or the server is rejected.
-				if (expectGreeting && myInputBuffer.Length >= 10)
+				System.Threading.Thread.Sleep(10);
+				// The first 6 bytes must read "milaro" or the server is rejected.
+				if (expectGreeting && myInputBuffer.Length >= 6)
 				{
 					lock(mySyncRoot)
 					{
 						// Make sure it is a milaro server...
-						byte[] header = new byte[10];
-						Array.Copy(myInputBuffer, header, 10);
+						byte[] header = new byte[6];
+						Array.Copy(myInputBuffer, header, 6);
 						if (ServerEncoding.GetString(header) != "milaro")
 						{
 							throw new InvalidServerException();
@@ -494,8 +494,8 @@ namespace MilaRo
 				{
 					this._DispatchEvents();
 				}
-				Thread.MemoryBarrier();
-				Thread.Sleep(50);
+				System.Threading.Thread.MemoryBarrier();
+				System.Threading.Thread.Sleep(50);
 			}
 		}
 
@@ -647,7 +647,7 @@ namespace MilaRo
 												}
 												if (myDispatcher == null)
 												{
-													myDispatcher = new Thread(new ThreadStart(_DispatcherProc));
+													myDispatcher = new System.Threading.Thread(new ThreadStart(_DispatcherProc));
 													myDispatcher.Name = "Dispatcher Thread " + myRemoteHost + ":" + RemotePort.ToString();
 													myDispatcher.Start();
 												}
@@ -671,8 +671,8 @@ namespace MilaRo
 						}
 					}
 					// Maybe a little sleepy time?
-					Thread.MemoryBarrier();
-					Thread.Sleep(10);
+					System.Threading.Thread.MemoryBarrier();
+					System.Threading.Thread.Sleep(10);
 				}
 			}
 			catch (System.Exception ex)

@@ -83,7 +83,10 @@ namespace MilaRo
         Destroy,
         All,
         Unknown,
-        Activity
+        Activity,
+        Reset,
+        Ready,
+        Plugin
     }
 
     public enum WatchTypes
@@ -98,6 +101,8 @@ namespace MilaRo
         Reset,
         User,
         All,
-        Unknown
+        Unknown,
+        Snmp,
+        System
     }
 }
