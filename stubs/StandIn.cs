@@ -1,9 +1,9 @@
 // STAND-IN: a plain replacement for the milaro proxy/firewall server, which is not available.
 // It listens on 127.0.0.1, keeps all of its state in memory and answers, from that state, the
 // commands that the client libraries send. It relays no traffic anywhere and has no licence.
-// Core events go to the watches of the other connections, not to the one whose command caused
-// them, since its collections already applied the change; the msnp plugin's events go to every
-// watch, as msnp objects reload from them.
+// Core change events go to the watches of the other connections, not to the one whose command
+// caused them, since its collections already applied the change; reset events and the msnp
+// plugin's events go to every watch, as msnp objects reload from them.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -29,7 +29,7 @@ namespace MilaRo.StandIn
     {
         public string Plugin = "milaro", Type, Code, Thread = "";
         public XElement[] Children;
-        // The session whose command caused a core event; its own watches do not get it.
+        // The session whose command caused a core change event; its own watches do not get it.
         public Session Origin;
     }
 
@@ -249,7 +249,7 @@ namespace MilaRo.StandIn
             AppendCommonHeaders(head, session, content);
             session.Write(head.ToString(), content);
             foreach (Event e in events) {
-                if (e.Plugin == "milaro") e.Origin = session;
+                if (e.Plugin == "milaro" && e.Type != "reset") e.Origin = session;
             }
             Raise(events);
         }

@@ -338,8 +338,12 @@ namespace MilaRo {
 							case WatchCodes.End:
 								// At reset end every cached collection is dropped and a new object
 								// list is built on the same connection, so later access reloads
-								// from the server.
+								// from the server. The blackboard caches nothing but the backup
+								// taken at the start, so it is kept out of Cleanup.
+								Blackboard blackboard = myBlackboard;
+								myBlackboard = null;
 								Cleanup();
+								myBlackboard = blackboard;
 								myObjectList = new ServerObjectList(myConnection);
 								myIsResetting = false;
 								break;
