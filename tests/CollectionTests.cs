@@ -192,8 +192,10 @@ namespace MilaRo.Tests
         {
             RemoteServer server = Connect();
             Blackboard blackboard = server.Blackboard;
+            // The payload's length is announced in bytes, so text beyond ASCII must arrive whole.
+            blackboard.Import("<blackboard><note>été</note></blackboard>");
+            Assert.Equal("<blackboard><note>été</note></blackboard>", blackboard.Export());
             blackboard.Import("<blackboard><note>first</note></blackboard>");
-            Assert.Equal("<blackboard><note>first</note></blackboard>", blackboard.Export());
             blackboard.Commit();
             blackboard.Reset();
             Assert.Equal("<blackboard />", blackboard.Export());

@@ -44,6 +44,7 @@ namespace MilaRo.Tests
             RemoteServer server = Connect(secured, "admin", "secret");
             Assert.True(server.RequiresAuthentication);
             Assert.Equal("admin", server.ServerInformation.User);
+            Assert.Equal(new[] { "auth-required" }, server.ServerInformation.Features);
 
             Assert.Throws<AuthenticationFailedException>(() => { Connect(secured, "admin", "wrong"); });
             Assert.Throws<AuthenticationRequiredException>(() => { Connect(secured); });
@@ -71,10 +72,11 @@ namespace MilaRo.Tests
         public void SendCommand_returns_the_response_or_throws_its_error()
         {
             RemoteServer server = Connect();
-            server.SendCommand("set s/milaro:motd hello world");
+            // Content-Size counts bytes, so text beyond ASCII must come back whole.
+            server.SendCommand("set s/milaro:motd héllo wörld");
             ResponseMessage response = server.SendCommand("get milaro:motd");
             Assert.Equal(0, response.Header.ReturnCode);
-            Assert.Equal("hello world", response.Element.InnerText);
+            Assert.Equal("héllo wörld", response.Element.InnerText);
             Assert.Equal("string", response.Element.GetAttribute("type"));
 
             MilaRoException error = Assert.Throws<MilaRoException>(() => server.SendCommand("frobnicate"));
