@@ -167,15 +167,6 @@ namespace MilaRo.StandIn
             List<KeyValuePair<string, bool>> t = Tokens(command);
             string verb = t[0].Key, name = t.Count > 1 ? t[1].Key : null;
             switch (verb) {
-                case "get":
-                case "set":
-                case "unset":
-                    bool unset;
-                    XElement variable = Variable(verb, command, out unset);
-                    if (unset) throw new Fail(2, "variable is not set");
-                    return variable;
-                case "list":
-                    return List(Words(command));
                 case "reset":
                     events.Add(MsnpEvent("system", "reset"));
                     foreach (string key in myMsnp.Keys.Where(k => k != "/")) events.Add(MsnpEvent("object", "collect", new XElement("name", key)));

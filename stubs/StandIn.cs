@@ -226,17 +226,18 @@ namespace MilaRo.StandIn
                 try {
                     Count(ns == "msnp" ? "msnp:stats-commands" : "milaro:stats-commands");
                     if (!session.Authenticated && !command.StartsWith("user auth ")) throw new Fail(10, "login required");
-                    if (ns == "msnp") {
-                        if (!myPlugins["msnp"]) throw new Fail("plugin msnp is not loaded");
+                    if (ns == "msnp" && !myPlugins["msnp"]) throw new Fail("plugin msnp is not loaded");
+                    if (ns != null && ns != "msnp") throw new Fail("unknown namespace " + ns);
+                    // Variables and statistics are served alike in every namespace.
+                    if (ns == "msnp" && !new[] { "get", "set", "unset", "list" }.Contains(Words(command)[0])) {
                         body = Msnp(command, events);
-                    } else if (ns != null) {
-                        throw new Fail("unknown namespace " + ns);
                     } else {
                         body = Core(session, command, payload, events, out unset);
                     }
-                } catch (Fail f) {
-                    code = f.Code;
-                    message = f.Message;
+                } catch (Exception e) {
+                    // A malformed command is answered as an error, like a refused one.
+                    code = e is Fail ? ((Fail)e).Code : 1;
+                    message = e.Message;
                     events.Clear();
                 }
             }
