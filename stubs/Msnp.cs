@@ -178,11 +178,8 @@ namespace MilaRo.StandIn
                     XElement serialized = MsnpXml(name);
                     if (t.Count > 4 && t[2].Key == "with-statistics") {
                         MsnpRecord person = Find(name, "person");
-                        string[] bounds = t[4].Key.Split(':');
-                        long start = bounds[0] == "" ? long.MinValue : long.Parse(bounds[0]);
-                        long end = bounds[1] == "" ? long.MaxValue : long.Parse(bounds[1]);
                         serialized.Add(new XElement("statistics", new XElement("persisted-statistics", new XElement("variable",
-                            new XAttribute("name", "msnp:stats-modifications"), person.Modifications.Count(m => Unix(m) >= start && Unix(m) < end)))));
+                            new XAttribute("name", "msnp:stats-modifications"), CountIn(t[4].Key, person.Modifications)))));
                     }
                     return serialized;
                 case "new":

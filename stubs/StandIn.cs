@@ -427,23 +427,29 @@ namespace MilaRo.StandIn
         XElement List(string[] w)
         {
             CheckNamespace(w[1]);
-            if (w.Length >= 4) return Statistics(w[1], w[3], Counters, myActivity);
+            if (w.Length >= 4) return Statistics(w[1], w[3]);
             return new XElement("variables", myVariables.Where(v => Glob(w[1], v.Key)).OrderBy(v => v.Key)
                 .Select(v => new XElement("variable", new XAttribute("name", v.Key), new XAttribute("type", v.Value.Key), v.Value.Value)));
         }
 
-        /// <summary>
-        /// The counters matching the pattern over "start:end" (either side may be empty). Every
-        /// activity is persisted as it happens, so all figures stand in persisted-statistics.
-        /// </summary>
-        static XElement Statistics(string pattern, string range, IEnumerable<string> counters, List<KeyValuePair<string, DateTime>> activity)
+        /// <summary>How many of the times fall in "start:end"; either side may be empty.</summary>
+        static int CountIn(string range, IEnumerable<DateTime> times)
         {
             string[] bounds = range.Split(':');
             long start = bounds[0] == "" ? long.MinValue : long.Parse(bounds[0]);
             long end = bounds[1] == "" ? long.MaxValue : long.Parse(bounds[1]);
-            XElement period = new XElement("period", new XAttribute("start", bounds[0]), new XAttribute("end", bounds[1]));
-            foreach (string counter in counters.Where(c => Glob(pattern, c))) {
-                int count = activity.Count(a => a.Key == counter && Unix(a.Value) >= start && Unix(a.Value) < end);
+            return times.Count(time => Unix(time) >= start && Unix(time) < end);
+        }
+
+        /// <summary>
+        /// The counters matching the pattern over "start:end". Every activity is persisted as it
+        /// happens, so all figures stand in persisted-statistics.
+        /// </summary>
+        XElement Statistics(string pattern, string range)
+        {
+            XElement period = new XElement("period", new XAttribute("start", range.Split(':')[0]), new XAttribute("end", range.Split(':')[1]));
+            foreach (string counter in Counters.Where(c => Glob(pattern, c))) {
+                int count = CountIn(range, myActivity.Where(a => a.Key == counter).Select(a => a.Value));
                 period.Add(new XElement("variable", new XAttribute("name", counter), count));
             }
             return new XElement("statistics", new XElement("persisted-statistics", period));
