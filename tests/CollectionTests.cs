@@ -109,6 +109,9 @@ namespace MilaRo.Tests
             string first = rules[0].Uid, second = rules[1].Uid, third = rules[2].Uid;
             rules.MoveTo(0, 2);
             Assert.Equal(new[] { second, third, first }, new[] { rules[0].Uid, rules[1].Uid, rules[2].Uid });
+            WaitFor(() => watched[0].Uid == second);
+            Assert.Equal(new[] { second, third, first }, new[] { watched[0].Uid, watched[1].Uid, watched[2].Uid });
+            Assert.Equal(3, watched.Count);
             rules.Remove(0);
             Assert.Equal(2, rules.Count);
             Assert.Equal(new[] { third, first }, new[] { rules[0].Uid, rules[1].Uid });
@@ -118,7 +121,11 @@ namespace MilaRo.Tests
 
             WaitFor(() => seen.Contains("unlinked rule0"));
             Assert.Contains("changed rule1", seen);
+            // A later change arrives only after the reload that follows the unlink.
+            rules[1].Description = "last";
+            WaitFor(() => watched[1].Description == "last");
             Assert.Equal(new[] { third, first }, new[] { watched[0].Uid, watched[1].Uid });
+            Assert.Equal(2, watched.Count);
         }
 
         [Fact]

@@ -278,9 +278,11 @@ namespace MilaRo {
 					r.SetIndex(i);
 					((IHintLoadable)r).LoadFromCachedXml(ruleElement);
 				}
-				// Only positions present in the reply are written; when the list shrinks, entries
-				// at higher positions stay in the collection.
 				InternalList[name] = r;
+			}
+			// Entries at positions past the end of the reply are no longer on the server.
+			for (int i = element.ChildNodes.Count; InternalList.Count > element.ChildNodes.Count; i++) {
+				InternalList.Remove(string.Format("rule{0}", i));
 			}
 		}
 
@@ -319,8 +321,8 @@ namespace MilaRo {
 					List();
 					break;
 				case WatchCodes.Data:
-					// A ruleset payload updates rules by position; a single rule payload carries
-					// its own index.
+					// A ruleset payload updates rules by position and re-keys them; a single rule
+					// payload carries its own index.
 					if (e.Message.Document.DocumentElement.ChildNodes[0].Name == "ruleset") {
 						XmlElement ruleset = e.Message.Document.DocumentElement.ChildNodes[0] as XmlElement;
 						for (int i = 0; i < ruleset.ChildNodes.Count; i++) {
@@ -334,6 +336,13 @@ namespace MilaRo {
 								((IHintLoadable)rule).LoadFromCachedXml(ruleElem);
 								OnRuleChanged(new RuleEventArgs(rule.RuleIndex, uid, rule));
 							}
+						}
+						// The keys are derived from the indices, so they are rebuilt in the new order.
+						Rule[] reordered = new Rule[InternalList.Count];
+						InternalList.Values.CopyTo(reordered, 0);
+						InternalList.Clear();
+						foreach (Rule moved in reordered) {
+							InternalList[moved.Name] = moved;
 						}
 					} else if (e.Message.Document.DocumentElement.ChildNodes[0].Name == "rule") {
 						XmlElement r = e.Message.Document.DocumentElement.ChildNodes[0] as XmlElement;
