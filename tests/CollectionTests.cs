@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MilaRo;
+using MilaRo.Plugins.Msnp;
 using MilaRo.StandIn;
 using Xunit;
 
@@ -221,18 +222,38 @@ namespace MilaRo.Tests
         [Fact]
         public void A_server_reset_drops_the_cached_collections_which_reload_when_next_asked()
         {
-            RemoteServer server = Connect();
-            server.SendCommand("block destination-port 25");
+            Server standIn = StartServer(null, "msnp");
+            RemoteServer server = Connect(standIn);
+            RemoteServer other = Connect(standIn);
+            other.SendCommand("block destination-port 25");
             RuleCollection rules = server.Rules;
             Rule rule = rules[0];
             UserCollection users = server.Users;
+            MsnpPlugin msnp = (MsnpPlugin)server.Plugins["msnp"].Interface;
+            MsnpPerson bob = new MsnpPerson("bob", "bob@example.com");
+            msnp.Root.Add(bob);
 
-            server.SendCommand("reset");
+            other.SendCommand("reset");
             WaitFor(() => rules.Count == 0);
             Assert.False(rule.IsAttached);
             Assert.NotSame(rules, server.Rules);
             Assert.NotSame(users, server.Users);
             Assert.Equal("25", server.Rules[0].DestinationPort);
+
+            // The connection is set up again: it hears of new rules and threads, and the plugin
+            // it holds goes on hearing of its objects.
+            RuleCollection reloaded = server.Rules;
+            List<string> created = new List<string>();
+            reloaded.RuleCreated += (s, e) => created.Add(e.Instance.SourceAddress);
+            Connect(standIn).SendCommand("pass source-address 5.6.7.8");
+            WaitFor(() => created.Count == 1);
+            Assert.Equal(new[] { "5.6.7.8" }, created);
+            Assert.Equal(2, reloaded.Count);
+            using (new System.Net.Sockets.TcpClient("127.0.0.1", standIn.ThreadsPort)) {
+                WaitFor(() => server.Threads.Count == 1);
+            }
+            ((MsnpPerson)((MsnpPlugin)other.Plugins["msnp"].Interface).Objects["bob"]).Friendly = "Robert";
+            WaitFor(() => bob.Friendly == "Robert");
         }
 
         [Fact]

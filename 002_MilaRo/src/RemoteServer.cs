@@ -117,27 +117,35 @@ namespace MilaRo {
 			myConnection = new ClientConnection();
 			try {
 				myConnection.Connect(remoteHost, remotePort, user, password);
-				// The object list must exist before any collection getter runs, since every getter
-				// attaches its handlers to it.
-				myObjectList = new ServerObjectList(myConnection);
-				if (myCreateWatches == true) {
-					// The watch is created before the plugins are listed, so the Plugins getter
-					// finds the watch collection ready to hook plugin interfaces into.
-					myWatch = Watches.Create();
-					myWatch.Type = WatchTypes.All;
-					myWatch.ServerEvent += Server_Event;
-				}
-				PluginCollection pc = Plugins;
-				ThreadCollection tc = Threads;
-				// Threads forward plugin interface requests to the plugin collection, so plugins
-				// must be loaded before the thread list.
-				tc.AttachPluginRequestHandler(pc.PluginInterfaceRequest);
-				tc.List();
+				Initialize();
 			} catch {
 				myConnection.Disconnect();
 				myConnection = null;
 				throw;
 			}
+		}
+
+		/// <summary>
+		/// Sets this instance up on the connection: a new object list, the main watch unless one
+		/// is kept from before a server reset, the plugins, and the threads linked to them.
+		/// </summary>
+		private void Initialize() {
+			// The object list must exist before any collection getter runs, since every getter
+			// attaches its handlers to it.
+			myObjectList = new ServerObjectList(myConnection);
+			if (myCreateWatches == true && myWatch == null) {
+				// The watch is created before the plugins are listed, so the Plugins getter
+				// finds the watch collection ready to hook plugin interfaces into.
+				myWatch = Watches.Create();
+				myWatch.Type = WatchTypes.All;
+				myWatch.ServerEvent += Server_Event;
+			}
+			PluginCollection pc = Plugins;
+			ThreadCollection tc = Threads;
+			// Threads forward plugin interface requests to the plugin collection, so plugins
+			// must be loaded before the thread list.
+			tc.AttachPluginRequestHandler(pc.PluginInterfaceRequest);
+			tc.List();
 		}
 
 		/// <summary>
@@ -226,6 +234,30 @@ namespace MilaRo {
 			if (myObjectList != null) {
 				myObjectList.Cleanup();
 			}
+			CleanupServerState();
+			if (myBlackboard != null) {
+				myBlackboard.Cleanup();
+			}
+			if (myPlugins != null) {
+				myPlugins.Cleanup();
+			}
+			if (myWatches != null) {
+				myWatches.Cleanup();
+			}
+			// Nulling the fields makes each lazy getter build a new collection against the next
+			// connection.
+			myObjectList = null;
+			myPlugins = null;
+			myWatches = null;
+			myBlackboard = null;
+			myWatch = null;
+		}
+
+		/// <summary>
+		/// Disposes of the collections that cache the server's configuration and threads, so that
+		/// each getter loads them again.
+		/// </summary>
+		private void CleanupServerState() {
 			if (myFilterObjects != null) {
 				myFilterObjects.Cleanup();
 			}
@@ -241,34 +273,18 @@ namespace MilaRo {
 			if (myUsers != null) {
 				myUsers.Cleanup();
 			}
-			if (myBlackboard != null) {
-				myBlackboard.Cleanup();
-			}
 			if (myStatistics != null) {
 				myStatistics.Cleanup();
 			}
 			if (myLicensing != null) {
 				myLicensing.Cleanup();
 			}
-			if (myPlugins != null) {
-				myPlugins.Cleanup();
-			}
-			if (myWatches != null) {
-				myWatches.Cleanup();
-			}
-			// Nulling the fields makes each lazy getter build a new collection against the next
-			// connection.
-			myObjectList = null;
 			myFilterObjects = null;
 			myRules = null;
 			myThreads = null;
-			myPlugins = null;
-			myWatches = null;
 			myVars = null;
 			myUsers = null;
-			myBlackboard = null;
 			myStatistics = null;
-			myWatch = null;
 			myLicensing = null;
 		}
 
@@ -336,15 +352,13 @@ namespace MilaRo {
 								}
 								break;
 							case WatchCodes.End:
-								// At reset end every cached collection is dropped and a new object
-								// list is built on the same connection, so later access reloads
-								// from the server. The blackboard caches nothing but the backup
-								// taken at the start, so it is kept out of Cleanup.
-								Blackboard blackboard = myBlackboard;
-								myBlackboard = null;
-								Cleanup();
-								myBlackboard = blackboard;
-								myObjectList = new ServerObjectList(myConnection);
+								// At reset end the collections that cache the server's state are
+								// dropped and this instance is set up again on the same connection,
+								// so later access reloads from the server. The main watch, the
+								// plugins with their watches, and the blackboard with the backup
+								// taken at the start are kept, so their holders go on hearing.
+								CleanupServerState();
+								Initialize();
 								myIsResetting = false;
 								break;
 						}
@@ -415,7 +429,7 @@ namespace MilaRo {
 			get {
 				if (myThreads == null) {
 					myThreads = new ThreadCollection();
-					// Threads are not listed here; Connect calls List after linking the plugin
+					// Threads are not listed here; Initialize calls List after linking the plugin
 					// request handler.
 					myThreads.AttachObjectRequestHandler(myObjectList.ObjectRequest);
 					myThreads.AttachObjectRegisterHandler(myObjectList.ObjectRegister);
