@@ -90,7 +90,9 @@ namespace MilaRo.Tests
             RemoteServer server = Connect();
             List<string> changed = new List<string>();
             server.Threads.ThreadChanged += (s, e) => changed.Add(e.Instance.Name);
+            // The stand-in numbers threads as it serves them, so the first is served before the second opens.
             TcpClient first = Proxied();
+            WaitFor(() => server.Threads.Count == 1);
             TcpClient second = Proxied();
             WaitFor(() => server.Threads.Count == 2);
 
