@@ -132,10 +132,10 @@ namespace MilaRo.StandIn
             for (; i < w.Length; i++) {
                 if (RuleFields.Contains(w[i])) {
                     rule.Fields[w[i]] = w[++i];
-                } else if (w[i].Contains("tracking")) {
-                    string property = w[i].Replace("-", "");
-                    if (!rule.Properties.Contains(property)) rule.Properties.Add(property);
-                } else if (w[i] != "" && !w[i].All(char.IsDigit)) {
+                } else if (w[i] == "tracking_related" || w[i] == "tracking_multishot") {
+                    if (rule.Properties.Contains(w[i])) throw new Fail("rule modifier " + w[i] + " given twice");
+                    rule.Properties.Add(w[i]);
+                } else if (w[i] != "") {
                     throw new Fail("unknown rule word " + w[i]);
                 }
             }

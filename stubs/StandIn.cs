@@ -299,12 +299,26 @@ namespace MilaRo.StandIn
             return command.Split(' ');
         }
 
+        /// <summary>
+        /// A quoted value without its quotes; a backslash takes the next character as it is.
+        /// Text after the closing quote would be further arguments, and is refused.
+        /// </summary>
         static string Unquote(string text)
         {
             text = text.Trim();
-            if (text.Length >= 2 && (text[0] == '"' || text[0] == '\'') && text[text.Length - 1] == text[0])
-                return text.Substring(1, text.Length - 2);
-            return text;
+            if (text.Length == 0 || (text[0] != '"' && text[0] != '\'')) return text;
+            StringBuilder value = new StringBuilder();
+            for (int i = 1; i < text.Length; i++) {
+                if (text[i] == '\\' && i + 1 < text.Length) {
+                    value.Append(text[++i]);
+                } else if (text[i] == text[0]) {
+                    if (i < text.Length - 1) throw new Fail("unexpected text after a quoted value: " + text.Substring(i + 1));
+                    return value.ToString();
+                } else {
+                    value.Append(text[i]);
+                }
+            }
+            throw new Fail("unclosed quote in " + text);
         }
 
         /// <summary>The words after the first <paramref name="skip"/> ones, as one string.</summary>

@@ -36,25 +36,43 @@ namespace MilaRo.Tests
             nets.AddEntry("192.168.0.0/16");
             nets.AddEntry(objects["web"]);
             nets.RemoveEntry("10.0.0.0/8");
-            nets.Description = "private nets";
+            nets.Description = "private \"nets\"";
             nets.Name = "lans";
             Assert.Equal(new[] { "192.168.0.0/16", "web" }, nets.Select(e => e.Name));
 
             WaitFor(() => seen.Count == 7);
             Assert.Equal("renamed nets lans", seen[6]);
             FilterObject copy = watched["lans"];
-            Assert.Equal("private nets", copy.Description);
+            Assert.Equal("private \"nets\"", copy.Description);
             Assert.Equal(new[] { "192.168.0.0/16", "web" }, copy.Select(e => e.Name));
             Assert.Equal(FilterObjectTypes.Port, copy.GetEntry(1).Type);
 
             nets.RemoveEntry(objects["web"]);
             Assert.Equal(1, Connect().FilterObjects["lans"].EntryCount);
             objects.Remove("lans");
-            objects.Remove(objects["web"]);
-            WaitFor(() => seen.Count == 10);
+
+            // An object from the listing and one announced by another connection are re-keyed
+            // when renamed here.
+            other.SendCommand("new port mail");
+            WaitFor(() => objects.Count == 2);
+            objects["web"].Name = "www";
+            objects["mail"].Name = "smtp";
+            Assert.Equal("smtp", objects["smtp"].Name);
+            Assert.Equal("www", objects["www"].Name);
+            Assert.Equal(2, objects.Count);
+            objects.Remove(objects["www"]);
+            objects.Remove("smtp");
+            WaitFor(() => seen.Count == 12);
             Assert.Equal(new[] { "created nets", "changed nets" }, seen.Take(2));
-            Assert.Equal(new[] { "removed lans", "removed web" }, seen.Skip(8));
+            Assert.Equal(new[] { "removed lans", "renamed web www", "removed www", "removed smtp" }, seen.Skip(8));
             Assert.Empty(server.SendCommand("glob *").Element.ChildNodes.Cast<object>());
+
+            // Requests queued before the object is added wait for a handler, even past a null one.
+            FilterObject hosts = new FilterObject(FilterObjectTypes.Cidr, "hosts");
+            hosts.AddEntry("10.1.0.0/16");
+            hosts.AttachServerRequestHandler(null);
+            objects.Add(hosts);
+            Assert.Equal(1, Connect().FilterObjects["hosts"].EntryCount);
         }
 
         [Fact]
@@ -73,6 +91,9 @@ namespace MilaRo.Tests
             Rule plug = new Rule();
             plug.Plugin = "msnp";
             plug.DestinationPort = "1863";
+            plug.Description = "first";
+            plug.Description = "msnp in";
+            Assert.Equal("msnp in", plug.Description);
             rules.Add(plug);
             WaitFor(() => seen.Count == 3);
 
@@ -94,7 +115,7 @@ namespace MilaRo.Tests
             rule.SourcePort = "2000";
             rule.DestinationAddress = "10.2.2.2";
             rule.DestinationPort = "443";
-            rule.Description = "web out";
+            rule.Description = "web \"out\"";
             rules[0].Plugin = "rfc1929";
             Rule fresh = Connect().Rules[1];
             Assert.Equal(RuleActions.Pass, fresh.Action);
@@ -103,7 +124,7 @@ namespace MilaRo.Tests
             Assert.Equal("2000", fresh.SourcePort);
             Assert.Equal("10.2.2.2", fresh.DestinationAddress);
             Assert.Equal("443", fresh.DestinationPort);
-            Assert.Equal("web out", fresh.Description);
+            Assert.Equal("web \"out\"", fresh.Description);
             Assert.Equal(RuleActions.Plug, Connect().Rules[0].Action);
             Assert.Equal("rfc1929", Connect().Rules[0].Plugin);
 
@@ -127,6 +148,13 @@ namespace MilaRo.Tests
             WaitFor(() => watched[1].Description == "last");
             Assert.Equal(new[] { third, first }, new[] { watched[0].Uid, watched[1].Uid });
             Assert.Equal(2, watched.Count);
+
+            // A rule announced by another connection is re-keyed when it moves itself.
+            server.SendCommand("pass source-port 7");
+            WaitFor(() => watched.Count == 3);
+            watched[2].RuleIndex = 0;
+            Assert.Equal("7", watched[0].SourcePort);
+            Assert.Equal(new[] { third, first }, new[] { watched[1].Uid, watched[2].Uid });
         }
 
         [Fact]
@@ -175,7 +203,7 @@ namespace MilaRo.Tests
             users.Add(bob, "first");
             Assert.Same(bob, users["bob"]);
             bob.Level = 3;
-            bob.RealName = "Bob Builder";
+            bob.RealName = "Bob \"the\" Builder";
             bob.AddPlugin("msnp");
             bob.AddPlugin("rfc1929");
             bob.RemovePlugin("msnp");
@@ -183,10 +211,18 @@ namespace MilaRo.Tests
 
             User copy = Connect(secured, "admin", "secret").Users["bob"];
             Assert.Equal(3, copy.Level);
-            Assert.Equal("Bob Builder", copy.RealName);
+            Assert.Equal("Bob \"the\" Builder", copy.RealName);
             Assert.Equal(new[] { "rfc1929" }, copy.Plugins);
             Assert.Equal("bob", Connect(secured, "bob", "second").ServerInformation.User);
             Assert.Throws<AuthenticationFailedException>(() => { Connect(secured, "bob", "first"); });
+
+            // A change to a user that this collection never cached is passed over.
+            List<string> heard = new List<string>();
+            users.UserCreated += (s, e) => heard.Add("created " + e.Name);
+            server.SendCommand("user new carl pw");
+            Connect(secured, "admin", "secret").SendCommand("user set-level carl 2");
+            Connect(secured, "admin", "secret").SendCommand("user new dave pw");
+            WaitFor(() => heard.Contains("created dave"));
 
             users.Remove("bob");
             WaitFor(() => seen.Contains("removed bob"));

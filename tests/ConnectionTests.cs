@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -23,6 +24,7 @@ namespace MilaRo.Tests
             Assert.Equal("1.0-standin", server.ServerVersion);
             Assert.Equal("conn1", server.ConnectionId);
             Assert.False(server.RequiresAuthentication);
+            Assert.Equal(1, server.ServerInformation.Users);
 
             RemoteServer clone = Track(server.Clone());
             Assert.True(clone.IsConnected);
@@ -31,6 +33,8 @@ namespace MilaRo.Tests
             server.Reconnect();
             Assert.True(server.IsConnected);
             Assert.Equal("conn3", server.ConnectionId);
+            // The server information is read again on the new connection, beside the clone's.
+            Assert.True(server.ServerInformation.Users >= 2);
 
             server.Disconnect();
             Assert.False(server.IsConnected);
@@ -82,6 +86,18 @@ namespace MilaRo.Tests
             MilaRoException error = Assert.Throws<MilaRoException>(() => server.SendCommand("frobnicate"));
             Assert.Equal(1, error.Response.Header.ReturnCode);
             Assert.Contains("unknown command", error.Message);
+
+            // Two threads sending at once each get their own replies.
+            System.Threading.Tasks.Task<bool> other = System.Threading.Tasks.Task.Run(() =>
+                Enumerable.Range(0, 20).All(i => server.SendCommand("get milaro:motd").Element.InnerText == "héllo wörld"));
+            for (int i = 0; i < 20; i++) {
+                Assert.Equal(0, server.SendCommand("noop").Header.ReturnCode);
+            }
+            Assert.True(other.Result);
+
+            // A reply without Content-Size has no body.
+            NameValueCollection header = new NameValueCollection { { "Transaction-ID", "1" }, { "Return-Code", "0" } };
+            Assert.Null(new ResponseMessage(new ResponseHeader(header), null).Element);
         }
 
         [Fact]

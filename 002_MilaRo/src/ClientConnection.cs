@@ -215,6 +215,7 @@ namespace MilaRo
 			// Start-up communications thread
 			myWorker = new System.Threading.Thread(this._WorkerProc);
 			myWorker.Name = "Connection Thread " + RemoteHost + ":" + RemotePort.ToString();
+			myWorker.IsBackground = true;
 			myWorker.Start();
 			// Greet the server, negotiate auth as necessary...
 			greeting = ReceiveLine(true);
@@ -254,17 +255,15 @@ namespace MilaRo
 		internal void Disconnect()
 		{
 			// Shutdown Communications Thread...
-			if (myWorker != null)
+			// Aborting the worker runs its finally block, which clears myWorker, so the thread is
+			// held in a local for the Join.
+			System.Threading.Thread worker = myWorker;
+			if (worker != null)
 			{
-				// Aborting the worker runs its finally block, which clears myWorker. That is why
-				// it is tested again before Join.
-				myWorker.Abort();
+				worker.Abort();
 				System.Threading.Thread.MemoryBarrier();
-				if (myWorker != null)
-				{
-					myWorker.Join();
-					myWorker = null;
-				}
+				worker.Join();
+				myWorker = null;
 			}
 			if (myClient != null)
 			{
@@ -329,10 +328,16 @@ namespace MilaRo
 		
 		internal int Send(string Plugin, string Message, byte[] Data)
 		{
-			// The length sent is the raw byte count, but the body is decoded to a string and
-			// re-encoded later. Byte sequences that are not valid UTF-8 can therefore change
-			// length.
-			return Send(Plugin, Message + " " + Data.Length.ToString() + "\r\n" + ServerEncoding.GetString(Data, 0, Data.Length), true);
+			// The length sent is the raw byte count, and the bytes follow the line as they are.
+			lock(mySyncRoot)
+			{
+				int transactionID = Send(Plugin, Message + " " + Data.Length.ToString() + "\r\n", true);
+				byte[] buffer = new byte[myOutputBuffer.Length + Data.Length];
+				Array.Copy(myOutputBuffer, 0, buffer, 0, myOutputBuffer.Length);
+				Array.Copy(Data, 0, buffer, myOutputBuffer.Length, Data.Length);
+				myOutputBuffer = buffer;
+				return transactionID;
+			}
 		}
 
 		public int Send(string Plugin, string Message, string Data)
@@ -361,42 +366,46 @@ namespace MilaRo
 				{
 					throw new MilaRo.ConnectionTerminatedException();
 				}
-				// Each message is dequeued once per pass. Messages for other transactions are
-				// dropped unless they are over 60 seconds old, in which case they are put back.
-				for (int x=0; x<myResponseQueue.Count; x++)
+				// Each message is dequeued once per pass, under the queue's lock that the worker also
+				// takes. Messages for other transactions are put back for their callers unless they
+				// are over 60 seconds old, in which case they are dropped.
+				lock(((ICollection)myResponseQueue).SyncRoot)
 				{
-					ResponseMessage message = myResponseQueue.Dequeue();
-					if (message != null)
+					for (int x=0; x<myResponseQueue.Count; x++)
 					{
-						if (message != null && message.Header.ReturnCode != 0)
+						ResponseMessage message = myResponseQueue.Dequeue();
+						if (message != null)
 						{
-							// An error with TrID 0 belongs to no request, so whichever caller is
-							// waiting throws for it.
-							if (message.TrID == TransactionID || message.TrID == 0)
+							if (message != null && message.Header.ReturnCode != 0)
 							{
-								// Potentially an "connect" error...
-								switch(message.Header.ReturnCode)
+								// An error with TrID 0 belongs to no request, so whichever caller is
+								// waiting throws for it.
+								if (message.TrID == TransactionID || message.TrID == 0)
 								{
-									case 12: throw new MilaRo.InsufficientPermissionsException();
-									case 10: throw new MilaRo.AuthenticationRequiredException();
-									case 11: throw new MilaRo.AuthenticationFailedException();
-									default: throw new MilaRo.MilaRoException(message);
+									// Potentially an "connect" error...
+									switch(message.Header.ReturnCode)
+									{
+										case 12: throw new MilaRo.InsufficientPermissionsException();
+										case 10: throw new MilaRo.AuthenticationRequiredException();
+										case 11: throw new MilaRo.AuthenticationFailedException();
+										default: throw new MilaRo.MilaRoException(message);
+									}
 								}
 							}
-						}
-						if (message != null)
-						{
-							if (message.TrID == TransactionID)
+							if (message != null)
 							{
-								return message;
+								if (message.TrID == TransactionID)
+								{
+									return message;
+								}
 							}
-						}
-						if (message != null)
-						{
-							if (message.Stamp.AddSeconds(60) < DateTime.Now)
+							if (message != null)
 							{
-								// Timeout...
-								myResponseQueue.Enqueue(message);
+								if (message.Stamp.AddSeconds(60) >= DateTime.Now)
+								{
+									// Not timed out yet...
+									myResponseQueue.Enqueue(message);
+								}
 							}
 						}
 					}
@@ -436,26 +445,29 @@ namespace MilaRo
 						}
 					}
 				}
-				// Parse Input Buffer...
-				int eol = Array.IndexOf(myInputBuffer, (byte)'\r');
-				// Requires CRLF after at least one byte, so an empty leading line is never
-				// returned.
-				if (eol > 0 && eol + 1 < myInputBuffer.Length && myInputBuffer[eol+1] == '\n')
+				// Parse Input Buffer, under the lock that the worker takes to append to it...
+				lock(mySyncRoot)
 				{
-					// Got a message!
-					// Breakup the messages...
-					byte[] line = new byte[eol];
-					Array.Copy(myInputBuffer, 0, line, 0, eol);
-					byte[] remaining = new byte[myInputBuffer.Length - eol - 2];
-					Array.Copy(myInputBuffer, eol + 2, remaining, 0, remaining.Length);
-					// Put the remaining part of the buffer back...
-					myInputBuffer = remaining;
-					// Log and fireback
-					if (myLogHandler != null)
+					int eol = Array.IndexOf(myInputBuffer, (byte)'\r');
+					// Requires CRLF after at least one byte, so an empty leading line is never
+					// returned.
+					if (eol > 0 && eol + 1 < myInputBuffer.Length && myInputBuffer[eol+1] == '\n')
 					{
-						myLogHandler(this, new LogEventArgs(ServerEncoding.GetString(line)));
+						// Got a message!
+						// Breakup the messages...
+						byte[] line = new byte[eol];
+						Array.Copy(myInputBuffer, 0, line, 0, eol);
+						byte[] remaining = new byte[myInputBuffer.Length - eol - 2];
+						Array.Copy(myInputBuffer, eol + 2, remaining, 0, remaining.Length);
+						// Put the remaining part of the buffer back...
+						myInputBuffer = remaining;
+						// Log and fireback
+						if (myLogHandler != null)
+						{
+							myLogHandler(this, new LogEventArgs(ServerEncoding.GetString(line)));
+						}
+						return ServerEncoding.GetString(line);
 					}
-					return ServerEncoding.GetString(line);
 				}
 			}
 			if (myConnectionException != null)
@@ -478,12 +490,18 @@ namespace MilaRo
 				}
 				watch.TrID = watchTID;
 			}
-			myWatches.Add(watch);
+			lock(myWatches)
+			{
+				myWatches.Add(watch);
+			}
 		}
 
 		internal void UnregisterWatch(Watch watch)
 		{
-			myWatches.Remove(watch);
+			lock(myWatches)
+			{
+				myWatches.Remove(watch);
+			}
 		}
 
 		private void _DispatcherProc()
@@ -599,7 +617,7 @@ namespace MilaRo
 									}
 									ResponseMessage packet = null;
 									ResponseHeader header = new ResponseHeader(this._ParseHeaderData(message));
-									if (header.ContentSize > 0)
+									if (header.GetHeaderInfo("Content-Size") != null && header.ContentSize > 0)
 									{
 										if ((myInputBuffer.Length - eol - 4) < header.ContentSize)
 										{
@@ -649,13 +667,17 @@ namespace MilaRo
 												{
 													myDispatcher = new System.Threading.Thread(new ThreadStart(_DispatcherProc));
 													myDispatcher.Name = "Dispatcher Thread " + myRemoteHost + ":" + RemotePort.ToString();
+													myDispatcher.IsBackground = true;
 													myDispatcher.Start();
 												}
 											}
 										}
 										else
 										{
-											myResponseQueue.Enqueue(packet);
+											lock(((ICollection)myResponseQueue).SyncRoot)
+											{
+												myResponseQueue.Enqueue(packet);
+											}
 										}
 									}
 								}
@@ -741,9 +763,15 @@ namespace MilaRo
 				{
 					eventMessage = myEventQueue.Dequeue();
 				}
-				for (int i=0; i<myWatches.Count; i++)
+				// The watches are copied under their lock, since they are registered on other threads.
+				Watch[] watches;
+				lock(myWatches)
 				{
-					Watch watch = myWatches[i];
+					watches = myWatches.ToArray();
+				}
+				for (int i=0; i<watches.Length; i++)
+				{
+					Watch watch = watches[i];
 					if (watch != null)
 					{
 						if (eventMessage.TrID == watch.TrID)

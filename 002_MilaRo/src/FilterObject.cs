@@ -124,7 +124,7 @@ namespace MilaRo
 			get { return base.Description; }
 			set
 			{
-				string reqstr = String.Format("rename {{0}} description: \"{1}\"", myName, value);
+				string reqstr = String.Format("rename {{0}} description: {1}", myName, QuoteArgument(value));
 				SendServerRequest(reqstr,
 					new ServerResponseHandler(
 						delegate(object sender, ServerRequestArgs e)
@@ -144,13 +144,12 @@ namespace MilaRo
 		}
 
 		/// <summary>
-		/// Rejects anything that is not an "object" element. The name attribute must exist here,
-		/// otherwise reading its Value throws before the check.
+		/// Rejects anything that is not an "object" element with a non-empty name attribute.
 		/// </summary>
 		protected override void LoadAttributes(XmlElement element)
 		{
 			if ((element == null) || (element.Name != "object") || 
-				element.Attributes["name"].Value == null || "" == element.Attributes["name"].Value)
+				element.Attributes["name"] == null || "" == element.Attributes["name"].Value)
 			{
 				throw new ArgumentException("Invalid filter object serialization.");
 			}

@@ -150,6 +150,7 @@ namespace MilaRo
 				{
 					query = new FilterObject(name);
 					((IHintLoadable)query).LoadFromCachedXml(child);
+					query.AttachObjectRenameHandler(myObjectRenameHandler);
 					SendObjectRegister(name, query);
 				}
 				InternalList[name] = query;
@@ -171,6 +172,7 @@ namespace MilaRo
 					// The key is taken from the loaded XML, which is the same name that is passed
 					// in the event.
 					InternalList[query.Name] = query;
+					query.AttachObjectRenameHandler(myObjectRenameHandler);
 					SendObjectRegister(query.Name, query);
 
 					OnFilterObjectCreated(new FilterObjectEventArgs(objname, query));

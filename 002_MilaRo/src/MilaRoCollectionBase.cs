@@ -148,8 +148,11 @@ namespace MilaRo {
         }
 
         public override void Cleanup() {
+            // A name whose object is not loaded yet holds null.
             foreach (T item in myItems.Values) {
-                item.Cleanup();
+                if (item != null) {
+                    item.Cleanup();
+                }
             }
             myObjectRequest = null;
             myObjectRegister = null;

@@ -150,6 +150,14 @@ namespace MilaRo {
             DispatchOrQueueServerRequest(handlerArgs, waitForCommit);
         }
 
+        /// <summary>
+        /// Wraps a value in double quotes as one argument of a command, with a backslash or quote
+        /// inside it escaped by a backslash.
+        /// </summary>
+        protected static string QuoteArgument(string value) {
+            return "\"" + (value ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+        }
+
         protected void SendObjectRename(string oldName, string newName, MilaRoObjectBase instance) {
             ObjectRenameArgs args = new ObjectRenameArgs(oldName, newName, instance);
             // Throws if no rename handler is attached, as the delegate is invoked without a null
@@ -177,12 +185,12 @@ namespace MilaRo {
         }
 
         /// <summary>
-        /// Precondition: myServerRequestHandler must be set, since each queued request is handed to
-        /// it and its response dispatched in queue order.
+        /// Each queued request is handed to myServerRequestHandler and its response dispatched in
+        /// queue order; while no handler is set, the requests stay queued.
         /// </summary>
         internal void DispatchQueuedServerRequests() {
             if (myRequestQueue.Count > 0) {
-                while (myRequestQueue.Count > 0) {
+                while (myServerRequestHandler != null && myRequestQueue.Count > 0) {
                     ServerRequestArgs request = myRequestQueue.Dequeue();
                     myServerRequestHandler(this, request);
                     request.DispatchResponse();

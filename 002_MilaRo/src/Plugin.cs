@@ -108,11 +108,14 @@ namespace MilaRo
         protected internal override void GetInstance(string name)
         {
             // The reply can list several plugins, so the element is picked out by its name
-            // attribute.
+            // attribute. Without a reply, or without that plugin in it, nothing is loaded.
             SendServerRequest(string.Format("plugin search {0}", name),
                 delegate(object sender, ServerRequestArgs e)
                 {
-                    this.LoadAttributes((XmlElement)e.Response.Document.DocumentElement.SelectSingleNode("plugin[@name='" + name + "']"));
+                    XmlElement element = (e.Response == null || e.Response.Element == null) ? null :
+                        (XmlElement)e.Response.Element.SelectSingleNode("plugin[@name='" + name + "']");
+                    if (element != null)
+                        this.LoadAttributes(element);
                 });
         }
 

@@ -112,8 +112,9 @@ namespace MilaRo {
 			myRemotePort = remotePort;
 			myUsername = user;
 			myPassword = password;
-			// A fresh connection is created every time, so a second Connect drops the old
-			// connection object without disconnecting it.
+			// A fresh connection is created every time, so a second Connect disconnects the old
+			// connection and drops the collections bound to it first.
+			Disconnect();
 			myConnection = new ClientConnection();
 			try {
 				myConnection.Connect(remoteHost, remotePort, user, password);
@@ -254,8 +255,8 @@ namespace MilaRo {
 		}
 
 		/// <summary>
-		/// Disposes of the collections that cache the server's configuration and threads, so that
-		/// each getter loads them again.
+		/// Disposes of the collections that cache the server's configuration, threads and
+		/// information, so that each getter loads them again.
 		/// </summary>
 		private void CleanupServerState() {
 			if (myFilterObjects != null) {
@@ -279,6 +280,9 @@ namespace MilaRo {
 			if (myLicensing != null) {
 				myLicensing.Cleanup();
 			}
+			if (myInfo != null) {
+				myInfo.Cleanup();
+			}
 			myFilterObjects = null;
 			myRules = null;
 			myThreads = null;
@@ -286,6 +290,7 @@ namespace MilaRo {
 			myUsers = null;
 			myStatistics = null;
 			myLicensing = null;
+			myInfo = null;
 		}
 
 		/// <summary>

@@ -24,8 +24,8 @@ namespace MilaRo
             mContent = content;
             myXml = new XmlDocument();
             // XML is parsed only when the header announces content and content is present.
-            // Otherwise Document is empty and Element is null.
-            if (mHeader.ContentSize > 0 && content != null)
+            // Otherwise, as for a header without Content-Size, Document is empty and Element is null.
+            if (mHeader.GetHeaderInfo("Content-Size") != null && mHeader.ContentSize > 0 && content != null)
                 myXml.LoadXml("<?xml version=\"1.0\" encoding=\"" + ClientConnection.ServerEncoding + "\" ?>" + content);
             // The stamp is taken after parsing, so it marks when this object was built.
             myStamp = DateTime.Now;

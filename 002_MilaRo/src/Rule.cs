@@ -116,9 +116,9 @@ namespace MilaRo
                 if (myDescription == null)
                     myDescription = value;
 
-                // The description is sent inside double quotes. The index is sent even when it is
-                // -1.
-                SendServerRequest(string.Format("rule modify {0} description \"{1}\"", myRuleIndex, value),
+                // The description is sent quoted. On a rule that exists only locally, RuleModify
+                // stores it without a request.
+                RuleModify("description", QuoteArgument(value),
                     delegate(object sender, ServerRequestArgs e)
                     {
                         myDescription = value;

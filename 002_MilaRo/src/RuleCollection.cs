@@ -62,12 +62,6 @@ namespace MilaRo {
 			sb.Append(" ");
 			if (instance.Action == RuleActions.Plug) {
 				sb.Append(instance.Plugin);
-			} else {
-				if (instance.Modifiers != 0) {
-					// Flags are rendered as lowercase names with "tracking" changed to "tracking-"
-					// so the command gets the hyphenated keyword.
-					sb.Append(instance.Modifiers.ToString().ToLower().Replace("tracking", "tracking-"));
-				}
 			}
 			// The literal "None" marks an unset field, and that clause is then left out of the
 			// command.
@@ -87,8 +81,7 @@ namespace MilaRo {
 				sb.Append(" destination-port ");
 				sb.Append(instance.DestinationPort);
 			}
-			// Every set modifier flag is also appended at the end, so the modifiers can appear
-			// twice in the command.
+			// Every set modifier flag is appended at the end, once, as its lowercase name.
 			List<string> modifiers = new List<string>();
 			foreach (RuleModifiers m in Enum.GetValues(typeof(RuleModifiers))) {
 				if (m != 0 && (instance.Modifiers & m) == m) {
@@ -296,8 +289,18 @@ namespace MilaRo {
 					// create a rule instance and fill it from the event xml data
 					Rule rr = new Rule(newIndex);
 					((IHintLoadable)rr).LoadFromCachedXml(e.Message.Document.DocumentElement.ChildNodes[0] as XmlElement);
-					// insert our new rule into the list
+					// insert our new rule into the list; the rules from its index on move down one
+					Rule[] shifted = new Rule[InternalList.Count];
+					InternalList.Values.CopyTo(shifted, 0);
+					InternalList.Clear();
+					foreach (Rule moved in shifted) {
+						if (moved.RuleIndex >= newIndex) {
+							moved.SetIndex(moved.RuleIndex + 1);
+						}
+						InternalList[moved.Name] = moved;
+					}
 					InternalList[rr.Name] = rr;
+					rr.AttachObjectRenameHandler(Rule_Rename);
 					// register it in the object list
 					SendObjectRegister(rr.Name, rr);
 					OnRuleCreated(new RuleEventArgs(newIndex, newName, rr));

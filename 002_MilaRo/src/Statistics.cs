@@ -55,6 +55,7 @@ namespace MilaRo {
             myItems = new SortedDictionary<string, StatisticsData>();
             myRecicleCache = new System.Threading.Thread(ClearOldStats);
             myRecicleCache.Name = "Clear Old Stats in Statistics";
+            myRecicleCache.IsBackground = true;
             myRecicleCache.Start();
         }
 
@@ -62,32 +63,39 @@ namespace MilaRo {
 
         public string[] Keys {
             get {
-                string[] result = new string[myItems.Count];
-                myItems.Keys.CopyTo(result, 0);
-                return result;
+                lock (myItems) {
+                    string[] result = new string[myItems.Count];
+                    myItems.Keys.CopyTo(result, 0);
+                    return result;
+                }
             }
         }
 
         public StatisticsData GetValueByKey(string key) {
-            return myItems[key];
+            lock (myItems) {
+                return myItems[key];
+            }
         }
 
         /// <summary>
         /// Every 15 minutes removes entries with no timestamp or one older than 30 * 60 = 1800
-        /// seconds; keys are collected first because removal during enumeration would throw.
+        /// seconds; keys are collected first because removal during enumeration would throw, and
+        /// the cache is locked against callers that add to it meanwhile.
         /// </summary>
         private void ClearOldStats() {
             List<string>OldStats = new List<string>();
             System.Threading.Thread.Sleep(15 * 60 * 1000);
             while (true) {
-                foreach (string key in myItems.Keys) {
-                    if (myItems[key].Timestamp == 0 || (ConvertToUnixTimestamp(DateTime.Now) - myItems[key].Timestamp) > 30 * 60) {
-                        //It has to be old so put it away for now
-                        OldStats.Add(key);
+                lock (myItems) {
+                    foreach (string key in myItems.Keys) {
+                        if (myItems[key].Timestamp == 0 || (ConvertToUnixTimestamp(DateTime.Now) - myItems[key].Timestamp) > 30 * 60) {
+                            //It has to be old so put it away for now
+                            OldStats.Add(key);
+                        }
                     }
-                }
-                foreach (string key in OldStats) {
-                    myItems.Remove(key);
+                    foreach (string key in OldStats) {
+                        myItems.Remove(key);
+                    }
                 }
 
                 OldStats.Clear();
@@ -104,7 +112,9 @@ namespace MilaRo {
 
         public override void Cleanup() {
             base.Cleanup();
-            myItems.Clear();
+            lock (myItems) {
+                myItems.Clear();
+            }
             myRecicleCache.Abort();
         }
 
@@ -115,8 +125,12 @@ namespace MilaRo {
             key += ":";
             if (end != DateTime.MinValue) { key += ConvertToUnixTimestamp(end).ToString(); }
 
-            if (myItems.ContainsKey(key)) {
-                result = myItems[key];
+            StatisticsData cached = null;
+            lock (myItems) {
+                myItems.TryGetValue(key, out cached);
+            }
+            if (cached != null) {
+                result = cached;
             } else {
                 // An empty start or end leaves its side of the key blank, e.g. ":1700000000".
                 string s = string.Format("list " + (PluginNamespace != null ? PluginNamespace + ":" : "") + "stats* 0 {0} 1", key);
@@ -156,7 +170,9 @@ namespace MilaRo {
         {
             // Only ranges with both ends are cached; open ranges are requested anew each time.
             if (start != DateTime.MinValue && end != DateTime.MinValue) {
-                myItems.Add(key, data);
+                lock (myItems) {
+                    myItems.Add(key, data);
+                }
             }
         }
 
@@ -180,7 +196,7 @@ namespace MilaRo {
                 if (end == DateTime.MinValue) {
                     GetAggregatedData(time, time.AddHours(1));
                     for (double Hours = -1; Hours > -23; Hours--) {
-                        DateTime temp = time.AddHours(Hours);
+                        DateTime temp = time.AddHours(-1);
                         GetAggregatedData(temp, time);
                         time = temp;
                     }

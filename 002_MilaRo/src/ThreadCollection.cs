@@ -129,11 +129,14 @@ namespace MilaRo
 
 		/// <summary>
 		/// The thread leaves the list and drops its plugin handler before it is unregistered, and
-		/// detaching the request handler comes last.
+		/// detaching the request handler comes last. The list is locked as in Add.
 		/// </summary>
 		private void Remove(Thread instance)
 		{
-			InternalList.Remove(instance.Name);
+			lock (InternalList)
+			{
+				InternalList.Remove(instance.Name);
+			}
 			instance.DetachPluginRequestHandler();
 			SendObjectUnregister(instance.Name, instance);
 			instance.DetachServerRequestHandler();

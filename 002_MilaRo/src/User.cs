@@ -84,9 +84,8 @@ namespace MilaRo {
 		public string RealName {
 			get { return myRealname; }
 			set {
-				// The real name is wrapped in double quotes so a value containing spaces stays one
-				// argument; a quote inside the value is not escaped.
-				UserModify("set-name", "\"" + value + "\"", delegate(object sender, ServerRequestArgs e) {
+				// The real name is quoted so a value containing spaces or quotes stays one argument.
+				UserModify("set-name", QuoteArgument(value), delegate(object sender, ServerRequestArgs e) {
 					myRealname = value;
 				});
 			}

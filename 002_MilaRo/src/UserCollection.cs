@@ -205,9 +205,9 @@ namespace MilaRo
                     break;
                 }
                 case WatchCodes.Data: {
-                        // The indexer throws for a user not cached, so a data event for an unknown
-                        // user raises KeyNotFoundException.
-                        User user = InternalList[userName];
+                        // A data event for a user that is not cached is ignored.
+                        User user = null;
+                        InternalList.TryGetValue(userName, out user);
                         if (user != null) {
                             ((IHintLoadable)user).LoadFromCachedXml(e.Message.Document.DocumentElement.ChildNodes[0] as XmlElement);
                             OnUserChanged(new UserEventArgs(userName, user));

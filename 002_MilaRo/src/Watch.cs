@@ -62,9 +62,11 @@ namespace MilaRo
         internal void Dispatch(EventMessage eventMessage)
         {
             // The handlers run on the caller's thread. With no subscribers, the event is dropped.
-            if (myServerEvent != null)
+            // The delegate is read once, so an unsubscribe on another thread cannot null it here.
+            WatchEventHandler handler = myServerEvent;
+            if (handler != null)
             {
-                myServerEvent(this, new WatchEventArgs(eventMessage));
+                handler(this, new WatchEventArgs(eventMessage));
             }
         }
 

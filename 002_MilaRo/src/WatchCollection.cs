@@ -100,6 +100,8 @@ namespace MilaRo
 			}
 			catch (Exception)
 			{
+				// The failure passes on to the caller, once the handler is detached below.
+				throw;
 			}
 			finally
 			{
