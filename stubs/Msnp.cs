@@ -266,8 +266,8 @@ namespace MilaRo.StandIn
                     Action = action == null ? "pass" : action.Substring(7), Direction = direction == null ? "both" : direction.Substring(10) });
             } else if (target.Kind == "expr" || target.Kind == "imbitmap") {
                 if (t[1].Value) {
-                    foreach (string flag in target.Kind == "expr" ? new[] { item } : item.Split(','))
-                        target.Entries.Add(new KeyValuePair<string, string>("data", flag.Trim()));
+                    // A literal is one expression, or one imbitmap flag.
+                    target.Entries.Add(new KeyValuePair<string, string>("data", item));
                 } else {
                     Find(item, target.Kind);
                     target.Entries.Add(new KeyValuePair<string, string>("indirect", item));
@@ -294,8 +294,7 @@ namespace MilaRo.StandIn
                 if (index < 0 || index >= target.Relations.Count) throw new Fail(2, "no relation " + index);
                 target.Relations.RemoveAt(index);
             } else if (target.Kind == "expr" || target.Kind == "imbitmap") {
-                foreach (string flag in target.Kind == "expr" ? new[] { item } : item.Split(','))
-                    if (target.Entries.RemoveAll(e => e.Value == flag.Trim()) == 0) throw new Fail(2, "no entry " + flag + " in " + name);
+                if (target.Entries.RemoveAll(e => e.Value == item) == 0) throw new Fail(2, "no entry " + item + " in " + name);
             } else {
                 if (!target.Names.Remove(item)) throw new Fail(2, "no " + item + " in " + name);
                 Changed(item, events);

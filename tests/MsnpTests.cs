@@ -206,6 +206,15 @@ namespace MilaRo.Tests
             allowed.Remove(voice);
             WaitFor(() => allowed.Count == 1);
             Assert.Equal(MsnpImBitmapType.Message_Plaintext, ((MsnpImBitmapData)allowed[0]).ACL);
+
+            // A bitmap not yet on the server removes each flag, locally and on the server, as added.
+            MsnpImBitmap local = new MsnpImBitmap("local");
+            local.Add(flags);
+            local.Remove(flags);
+            Assert.Equal(0, local.Count);
+            allowed.Add(local);
+            WaitFor(() => allowed.Count == 2);
+            Assert.Same(local, allowed[1]);
         }
 
         [Fact]
@@ -247,13 +256,14 @@ namespace MilaRo.Tests
             MsnpPlugin msnp = Msnp();
             MsnpPerson bob = AddPerson(msnp, "bob");
             AddPerson(msnp, "carol");
+            AddPerson(msnp, "bobby");
             MsnpPlugin other = Msnp();
             ((MsnpPerson)other.Objects["bob"]).Friendly = "Robert";
             WaitFor(() => bob.Friendly == "Robert");
             other.SendCommand("rename bob robert");
             WaitFor(() => bob.Name == "robert");
             Assert.Same(bob, msnp.Objects["robert"]);
-            Assert.Equal("robert", msnp.Root.GetUsers()[0].Name);
+            WaitFor(() => msnp.Root.GetUsers().Select(u => u.Name).SequenceEqual(new[] { "robert", "carol", "bobby" }));
 
             MsnpObjectBase carol = msnp.Objects["carol"];
             other.SendCommand("collect carol");

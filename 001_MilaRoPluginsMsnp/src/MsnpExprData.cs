@@ -111,9 +111,11 @@ namespace MilaRo.Plugins.Msnp
 
             foreach (XmlNode testNode in this.Node.ChildNodes) {
                 // Child elements whose names parse as a modifier set the matching flag. Names that
-                // do not parse are ignored by the empty catch.
+                // do not parse are ignored by the empty catch, and other nodes, such as a comment,
+                // CDATA or whitespace, are skipped.
                 if (testNode.NodeType != XmlNodeType.Text) {
-                    XmlElement newElem = (XmlElement)testNode;
+                    XmlElement newElem = testNode as XmlElement;
+                    if (newElem == null) continue;
                     string elemName = newElem.Name;
                     try {
                         // Enum.Parse also accepts numeric strings, so an element name like "98"

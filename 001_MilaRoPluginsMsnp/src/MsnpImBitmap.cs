@@ -40,24 +40,34 @@ namespace MilaRo.Plugins.Msnp {
             }
         }
 
+        /// <summary>
+        /// Like Add, removes each flag separately: one literal and one local entry each.
+        /// </summary>
         public void Remove(MsnpImBitmapData data) {
-            // Removes "none, " and "default, " prefixes before sending.
-            DeleteLiteral(data.ToString().Replace("none, ", "").Replace("default, ", ""));
+            foreach (string flag in data.ToString().Split(',')) {
+                string tmp = flag.Trim();
 
-            if (!IsAttached) {
-                MsnpRelationEntry relation =
-                    myEntries.Find(delegate(MsnpRelationEntry item) {
-                    // Bitmap entries are compared by exact flag value; other entries are compared
-                    // by text.
-                    if (item.Data is MsnpImBitmapData) {
-                        return ((MsnpImBitmapData)item.Data).ACL == data.ACL;
-                    } else {
-                        return item.Data.ToString() == data.ToString();
+                // None and Default are not flags and are never sent.
+                if (tmp == "" || tmp.ToLower() == "none" || tmp.ToLower() == "default") continue;
+
+                DeleteLiteral(tmp);
+
+                if (!IsAttached) {
+                    MsnpImBitmapType acl = (MsnpImBitmapType)Enum.Parse(typeof(MsnpImBitmapType), tmp, true);
+                    MsnpRelationEntry relation =
+                        myEntries.Find(delegate(MsnpRelationEntry item) {
+                        // Bitmap entries are compared by exact flag value; other entries are compared
+                        // by text.
+                        if (item.Data is MsnpImBitmapData) {
+                            return ((MsnpImBitmapData)item.Data).ACL == acl;
+                        } else {
+                            return item.Data.ToString() == tmp;
+                        }
+                    });
+
+                    if (relation != null) {
+                        myEntries.Remove(relation);
                     }
-                });
-
-                if (relation != null) {
-                    myEntries.Remove(relation);
                 }
             }
         }

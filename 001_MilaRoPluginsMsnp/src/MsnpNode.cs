@@ -200,7 +200,7 @@ namespace MilaRo.Plugins.Msnp
         }
 
         public void Add(MsnpPerson instance) {
-            this.SendObjectRegister(instance);
+            // AddObject registers the person.
             this.AddObject(instance);
         }
 
@@ -214,10 +214,10 @@ namespace MilaRo.Plugins.Msnp
             modified = base.NotifyObjectRename(oldName, newName);
 
             foreach (MsnpNodeEntry entry in this.myItems) {
-                // This is a prefix test, so renaming "/a" also rewrites "/ab". Replace changes
-                // every occurrence of oldName in the entry name.
-                if (entry.Name.StartsWith(oldName)) {
-                    entry.Name = entry.Name.Replace(oldName, newName);
+                // The entry itself or a path below it is renamed, so renaming "/a" rewrites "/a"
+                // and "/a/b" but not "/ab", and only the leading oldName is replaced.
+                if (entry.Name == oldName || entry.Name.StartsWith(oldName + "/")) {
+                    entry.Name = newName + entry.Name.Substring(oldName.Length);
                     modified = true;
                 }
             }

@@ -109,11 +109,11 @@ namespace MilaRo.Plugins.Msnp
 
         /// <summary>
         /// The first attached handler receives every queued instance, once, with this object as
-        /// sender.
+        /// sender. A null handler leaves them queued.
         /// </summary>
         public virtual void AttachObjectRegisterHandler(ObjectRegisterHandler handler) {
             this.myObjectRegister += handler;
-            while (this.myRegistrationQueue.Count > 0) {
+            while (handler != null && this.myRegistrationQueue.Count > 0) {
                 MsnpObjectBase instance = this.myRegistrationQueue.Dequeue();
                 handler.Invoke(this, new ObjectRegisterArgs(instance.Name, instance));
             }

@@ -111,9 +111,8 @@ namespace MilaRo.Plugins.Msnp
                 this.myDescription = "";
             }
 
-            // Foreach casts every child to XmlElement, so a non-element child such as text or a
-            // comment throws InvalidCastException.
-            foreach (XmlElement item in element.ChildNodes) {
+            // Only element children are read, so text or a comment between them is skipped.
+            foreach (XmlElement item in element.SelectNodes("*")) {
                 if (item.Name == "entry") {
                     MsnpRelationEntry entry = new MsnpRelationEntry();
 

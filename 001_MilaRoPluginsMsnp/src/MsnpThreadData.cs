@@ -67,10 +67,9 @@ namespace MilaRo.Plugins.Msnp
                                                                  int.Parse(element["msnp-conntrack"].Attributes["creation"].Value)
                                                                  )).ToLocalTime();
 
-                // Only the exact value "1" sets the flag, and nothing here clears it again.
-                if (element["msnp-conntrack"].Attributes["master"] != null
-                    && element["msnp-conntrack"].Attributes["master"].Value == "1")
-                    myIsMaster = true;
+                // Only the exact value "1" sets the flag, and any other reported value clears it.
+                if (element["msnp-conntrack"].Attributes["master"] != null)
+                    myIsMaster = element["msnp-conntrack"].Attributes["master"].Value == "1";
    
                 XmlNodeList handles = element.SelectNodes("msnp-conntrack/handle");
                 // Handles are replaced rather than merged on every load.
