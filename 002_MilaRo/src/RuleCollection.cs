@@ -290,15 +290,12 @@ namespace MilaRo {
 					Rule rr = new Rule(newIndex);
 					((IHintLoadable)rr).LoadFromCachedXml(e.Message.Document.DocumentElement.ChildNodes[0] as XmlElement);
 					// insert our new rule into the list; the rules from its index on move down one
-					Rule[] shifted = new Rule[InternalList.Count];
-					InternalList.Values.CopyTo(shifted, 0);
-					InternalList.Clear();
-					foreach (Rule moved in shifted) {
+					foreach (Rule moved in InternalList.Values) {
 						if (moved.RuleIndex >= newIndex) {
 							moved.SetIndex(moved.RuleIndex + 1);
 						}
-						InternalList[moved.Name] = moved;
 					}
+					RebuildKeys();
 					InternalList[rr.Name] = rr;
 					rr.AttachObjectRenameHandler(Rule_Rename);
 					// register it in the object list
@@ -340,13 +337,7 @@ namespace MilaRo {
 								OnRuleChanged(new RuleEventArgs(rule.RuleIndex, uid, rule));
 							}
 						}
-						// The keys are derived from the indices, so they are rebuilt in the new order.
-						Rule[] reordered = new Rule[InternalList.Count];
-						InternalList.Values.CopyTo(reordered, 0);
-						InternalList.Clear();
-						foreach (Rule moved in reordered) {
-							InternalList[moved.Name] = moved;
-						}
+						RebuildKeys();
 					} else if (e.Message.Document.DocumentElement.ChildNodes[0].Name == "rule") {
 						XmlElement r = e.Message.Document.DocumentElement.ChildNodes[0] as XmlElement;
 						int i = int.Parse(r.Attributes["index"].Value);
@@ -359,6 +350,18 @@ namespace MilaRo {
 						}
 					}
 					break;
+			}
+		}
+
+		/// <summary>
+		/// The keys are derived from the indices, so they are rebuilt after the indices change.
+		/// </summary>
+		private void RebuildKeys() {
+			Rule[] rules = new Rule[InternalList.Count];
+			InternalList.Values.CopyTo(rules, 0);
+			InternalList.Clear();
+			foreach (Rule rule in rules) {
+				InternalList[rule.Name] = rule;
 			}
 		}
 
