@@ -165,17 +165,16 @@ namespace MilaRo
 			{
 				case WatchCodes.New:
 					string objname = e.Message.Document.DocumentElement.ChildNodes[0].Attributes["name"].Value;
-					string type = e.Message.Document.DocumentElement.ChildNodes[0].Attributes["type"].Value;
 
-					FilterObject query = new FilterObject();
-					((IHintLoadable)query).LoadFromCachedXml(e.Message.Document.DocumentElement.ChildNodes[0] as XmlElement);
+					FilterObject created = new FilterObject();
+					((IHintLoadable)created).LoadFromCachedXml(e.Message.Document.DocumentElement.ChildNodes[0] as XmlElement);
 					// The key is taken from the loaded XML, which is the same name that is passed
 					// in the event.
-					InternalList[query.Name] = query;
-					query.AttachObjectRenameHandler(myObjectRenameHandler);
-					SendObjectRegister(query.Name, query);
+					InternalList[created.Name] = created;
+					created.AttachObjectRenameHandler(myObjectRenameHandler);
+					SendObjectRegister(created.Name, created);
 
-					OnFilterObjectCreated(new FilterObjectEventArgs(objname, query));
+					OnFilterObjectCreated(new FilterObjectEventArgs(objname, created));
 					break;
 
 				case WatchCodes.Collect:
@@ -194,13 +193,13 @@ namespace MilaRo
 					break;
 
 				case WatchCodes.Data:
-					string data = e.Message.Document.DocumentElement.ChildNodes[0].Attributes["name"].Value;
-					FilterObject qobj = null;
-					InternalList.TryGetValue(data, out qobj);
-					if (qobj != null)
+					string changedName = e.Message.Document.DocumentElement.ChildNodes[0].Attributes["name"].Value;
+					FilterObject changed = null;
+					InternalList.TryGetValue(changedName, out changed);
+					if (changed != null)
 					{
-						((IHintLoadable)qobj).LoadFromCachedXml(e.Message.Document.DocumentElement.ChildNodes[0] as XmlElement);
-						OnFilterObjectChanged(new FilterObjectEventArgs(data, qobj));
+						((IHintLoadable)changed).LoadFromCachedXml(e.Message.Document.DocumentElement.ChildNodes[0] as XmlElement);
+						OnFilterObjectChanged(new FilterObjectEventArgs(changedName, changed));
 					}
 					break;
 
@@ -208,16 +207,16 @@ namespace MilaRo
 					string oldname = e.Message.Document.DocumentElement.ChildNodes[0].InnerText;
 					string newname = e.Message.Document.DocumentElement.ChildNodes[1].InnerText;
 
-					FilterObject oqobj = null;
-					InternalList.TryGetValue(oldname, out oqobj);
-					if (oqobj != null)
+					FilterObject renamed = null;
+					InternalList.TryGetValue(oldname, out renamed);
+					if (renamed != null)
 					{
 						// Renames reported by the core re-key the list directly and do not send a
 						// rename request back to the server.
 						InternalList.Remove(oldname);
-						InternalList[newname] = oqobj;
-						oqobj.SetName(newname);
-						OnFilterObjectRenamed(new FilterObjectRenamedEventArgs(oldname, newname, oqobj));
+						InternalList[newname] = renamed;
+						renamed.SetName(newname);
+						OnFilterObjectRenamed(new FilterObjectRenamedEventArgs(oldname, newname, renamed));
 					}
 					break;
 			}

@@ -104,9 +104,9 @@ namespace MilaRo {
             }
 
             // Cache the instance locally
-            myItems[name] = (T)localCopy;
+            myItems[name] = localCopy;
 
-            return (T)localCopy;
+            return localCopy;
         }
 
         /// <summary>

@@ -43,11 +43,11 @@ namespace MilaRo
 		{
 			// Iterates over a copy because an item's Cleanup may change myItems. After this the
 			// manager holds a null map and cannot be used again.
-			MilaRoObjectBase[] remainggarray = new MilaRoObjectBase[myItems.Count];
-			myItems.Values.CopyTo(remainggarray, 0);
-			for (int i = 0; i < remainggarray.Length; i++)
+			MilaRoObjectBase[] remaining = new MilaRoObjectBase[myItems.Count];
+			myItems.Values.CopyTo(remaining, 0);
+			for (int i = 0; i < remaining.Length; i++)
 			{
-				remainggarray[i].Cleanup();
+				remaining[i].Cleanup();
 			}
 			myItems.Clear();
 			myItems = null;

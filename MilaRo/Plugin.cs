@@ -222,15 +222,14 @@ namespace MilaRo
             // Search order: assemblies already loaded in the current domain come first. Only if
             // none of them matches is "<name>.dll" tried from the application base directory.
             // Returns null when neither holds a match.
-            IPlugin pi = null;
+            IPlugin found = null;
 
             // In the current domain?
-            Assembly[] asms = System.Threading.Thread.GetDomain().GetAssemblies();
-            foreach (Assembly asm in asms)
+            foreach (Assembly loaded in System.Threading.Thread.GetDomain().GetAssemblies())
             {
-                pi = Find(asm, name);
-                if (pi != null)
-                    return pi;
+                found = Find(loaded, name);
+                if (found != null)
+                    return found;
             }
 
             // Try the current path
@@ -242,12 +241,12 @@ namespace MilaRo
                 {
                     // A load or search failure here is swallowed, and the method then returns null
                     // as if no plugin were found.
-                    Assembly pia = Assembly.LoadFile(path);
-                    if (pia != null)
+                    Assembly assembly = Assembly.LoadFile(path);
+                    if (assembly != null)
                     {
-                        pi = Find(pia, name);
-                        if (pi != null)
-                            return pi;
+                        found = Find(assembly, name);
+                        if (found != null)
+                            return found;
                     }
                 }
                 catch 
@@ -259,17 +258,16 @@ namespace MilaRo
         }
 
         /// <summary>
-        /// Search the assemlby for the plugin class.
+        /// Search the assembly for the plugin class.
         /// </summary>
-        /// <param name="me">Current assembly.</param>
+        /// <param name="assembly">Assembly to search.</param>
         /// <param name="name">Name of the plugin.</param>
         /// <returns>Returns the IPlugin interface for the plugin, if it exists.</returns>
-        private IPlugin Find(Assembly me, string name)
+        private IPlugin Find(Assembly assembly, string name)
         {
             // A type matches only if it implements IPlugin, is not IPlugin itself, and carries a
             // PluginAttribute whose Name equals the plugin name exactly. The first match wins.
-            Type[] ct = me.GetTypes();
-            foreach (Type t in ct)
+            foreach (Type t in assembly.GetTypes())
             {
                 if (typeof(IPlugin).IsAssignableFrom(t) && t != typeof(IPlugin))
                 {
@@ -281,13 +279,13 @@ namespace MilaRo
                             {
                                 // The matching type needs a public parameterless constructor,
                                 // since it is created through Type.EmptyTypes.
-                                IPlugin pl = t.GetConstructor(Type.EmptyTypes).Invoke(null) as IPlugin;
+                                IPlugin instance = t.GetConstructor(Type.EmptyTypes).Invoke(null) as IPlugin;
                                 
                                 // The new instance is given this object's request handler, so it
                                 // sends its server requests through the same path as the Plugin.
-                                pl.AttachServerRequestHandler(this.ServerRequest);
+                                instance.AttachServerRequestHandler(this.ServerRequest);
 
-                                return pl;
+                                return instance;
                             }
                         }
                     }

@@ -62,8 +62,7 @@ namespace MilaRo
 
 				// Each entry comes from the shared object registry, so a plugin not yet registered
 				// is stored as null under its name.
-				Plugin ptemp = SendObjectRequest(pluginName);
-				InternalList[pluginName] = ptemp;
+				InternalList[pluginName] = SendObjectRequest(pluginName);
 			}
 		}
 
@@ -80,27 +79,27 @@ namespace MilaRo
 			{
 				// The first child of the event document carries the plugin name as its text.
 				case WatchCodes.Load:
-					string plugin = msg.Document.DocumentElement.ChildNodes[0].InnerText;
-					Plugin ptemp = SendObjectRequest(plugin);
+					string loadedName = msg.Document.DocumentElement.ChildNodes[0].InnerText;
+					Plugin loaded = SendObjectRequest(loadedName);
 					// Plugins unknown to the registry are ignored, and no event is raised for
 					// them.
-					if (ptemp != null)
+					if (loaded != null)
 					{
-						ptemp.InUse = true;
-						OnPluginLoaded(new PluginEventArgs(ptemp));
+						loaded.InUse = true;
+						OnPluginLoaded(new PluginEventArgs(loaded));
 					}
 					break;
 
 				case WatchCodes.Unload:
-					string plugin2 = msg.Document.DocumentElement.ChildNodes[0].InnerText;
-					Plugin ptemp2 = SendObjectRequest(plugin2);
-					if (ptemp2 != null)
+					string unloadedName = msg.Document.DocumentElement.ChildNodes[0].InnerText;
+					Plugin unloaded = SendObjectRequest(unloadedName);
+					if (unloaded != null)
 					{
-						ptemp2.InUse = false;
+						unloaded.InUse = false;
 						// The interface is unloaded before subscribers hear of the unload, so
 						// handlers already see the plugin without it.
-						ptemp2.UnloadInterface();
-						OnPluginUnloaded(new PluginEventArgs(ptemp2));
+						unloaded.UnloadInterface();
+						OnPluginUnloaded(new PluginEventArgs(unloaded));
 					}
 					break;
 			}

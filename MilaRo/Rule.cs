@@ -201,7 +201,7 @@ namespace MilaRo
                     if (modifier != RuleModifiers.None)
                     {
                         // A flag counts as set only when all of its bits are present in value.
-                        if (((int)value & (int)modifier) == (int)modifier)
+                        if ((value & modifier) == modifier)
                         {
                             modifiers.Add(modifier.ToString().ToLower());
                         }
@@ -422,12 +422,11 @@ namespace MilaRo
             if (element["destination-port"] != null)
                 myDestinationPort = element["destination-port"].InnerText;
 
-            string ra = element.Attributes["action"].Value;
             try
             {
                 // An action name is matched ignoring case. An unknown name becomes Unknown instead
                 // of throwing.
-                myRuleAction = (RuleActions)Enum.Parse(typeof(RuleActions), ra, true);
+                myRuleAction = (RuleActions)Enum.Parse(typeof(RuleActions), element.Attributes["action"].Value, true);
             }
             catch
             {
@@ -448,11 +447,9 @@ namespace MilaRo
             {
                 foreach (XmlElement elem in element["property-list"].ChildNodes)
                 {
-                    RuleModifiers temp;
                     try
                     {
-                        temp = (RuleModifiers)Enum.Parse(typeof(RuleModifiers), elem.InnerText, true);
-                        myRuleModifier |= temp;
+                        myRuleModifier |= (RuleModifiers)Enum.Parse(typeof(RuleModifiers), elem.InnerText, true);
                     }
                     catch 
                     { 

@@ -180,10 +180,10 @@ namespace MilaRo {
 				// renamed raises a rename event.
 				for (int i = 0; i < array.Length; i++) {
 					if (array[i].RuleIndex != i) {
-						int oi = array[i].RuleIndex;
+						int oldIndex = array[i].RuleIndex;
 						array[i].SetIndex(i);
-						if (oi != array[i].RuleIndex) {
-							SendObjectRename(string.Format("rule{0}", oi), array[i].Name, array[i]);
+						if (oldIndex != array[i].RuleIndex) {
+							SendObjectRename(string.Format("rule{0}", oldIndex), array[i].Name, array[i]);
 						}
 					}
 				}
@@ -285,10 +285,10 @@ namespace MilaRo {
 				case WatchCodes.Action:
 					int newIndex = int.Parse(e.Message.Document.DocumentElement.ChildNodes[0].Attributes["index"].Value);
 					// get the uid of the new rule
-					string newName = e.Message.Document.DocumentElement.ChildNodes[0].Attributes["uid"].Value;
+					string newUid = e.Message.Document.DocumentElement.ChildNodes[0].Attributes["uid"].Value;
 					// create a rule instance and fill it from the event xml data
-					Rule rr = new Rule(newIndex);
-					((IHintLoadable)rr).LoadFromCachedXml(e.Message.Document.DocumentElement.ChildNodes[0] as XmlElement);
+					Rule created = new Rule(newIndex);
+					((IHintLoadable)created).LoadFromCachedXml(e.Message.Document.DocumentElement.ChildNodes[0] as XmlElement);
 					// insert our new rule into the list; the rules from its index on move down one
 					foreach (Rule moved in InternalList.Values) {
 						if (moved.RuleIndex >= newIndex) {
@@ -296,21 +296,20 @@ namespace MilaRo {
 						}
 					}
 					RebuildKeys();
-					InternalList[rr.Name] = rr;
-					rr.AttachObjectRenameHandler(Rule_Rename);
+					InternalList[created.Name] = created;
+					created.AttachObjectRenameHandler(Rule_Rename);
 					// register it in the object list
-					SendObjectRegister(rr.Name, rr);
-					OnRuleCreated(new RuleEventArgs(newIndex, newName, rr));
+					SendObjectRegister(created.Name, created);
+					OnRuleCreated(new RuleEventArgs(newIndex, newUid, created));
 					break;
 				case WatchCodes.Unlink:
 					int delIndex = int.Parse(e.Message.Document.DocumentElement.ChildNodes[0].Attributes["index"].Value);
-					string delName = e.Message.Document.DocumentElement.ChildNodes[0].Attributes["uid"].Value;
+					string delUid = e.Message.Document.DocumentElement.ChildNodes[0].Attributes["uid"].Value;
 					// find the deleted object in our list
-					Rule victim = null;
-					victim = FindRuleByUid(delName);
+					Rule victim = FindRuleByUid(delUid);
 					// Subscribers are told before the local removal, and get a null instance if
 					// the uid is unknown.
-					OnRuleUnlinked(new RuleEventArgs(delIndex, delName, victim));
+					OnRuleUnlinked(new RuleEventArgs(delIndex, delUid, victim));
 					if (victim != null) {
 						InternalList.Remove(victim.Name);
 						SendObjectUnregister(victim.Name, victim);
@@ -365,12 +364,12 @@ namespace MilaRo {
 			}
 		}
 
-		private Rule FindRuleByUid (string name) {
+		private Rule FindRuleByUid (string uid) {
 			Rule[] array = new Rule[InternalList.Count];
 			InternalList.Values.CopyTo(array, 0);
 			for (int i = 0; i < array.Length; i++) {
 				Rule r = array[i];
-				if (r.Uid == name) {
+				if (r.Uid == uid) {
 					return r;
 				}
 			}

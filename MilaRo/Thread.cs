@@ -17,7 +17,7 @@ namespace MilaRo {
         private string[] myPlugins;
         private int myId;
         private int myCreation;
-        private static DateTime Era = new DateTime(1970, 1, 1);
+        private static DateTime UnixEpoch = new DateTime(1970, 1, 1);
         private PluginRequestHandler myPluginRequestHandler;
 
         public Thread() {
@@ -77,7 +77,7 @@ namespace MilaRo {
         /// </summary>
         public DateTime Creation {
             get {
-                return (Era + new TimeSpan(0, 0, myCreation)).ToLocalTime();
+                return (UnixEpoch + new TimeSpan(0, 0, myCreation)).ToLocalTime();
             }
         }
 
@@ -125,9 +125,9 @@ namespace MilaRo {
                     }
                     List<string> plugins = new List<string>();
                     {
-                        XmlElement e = element["conn"]["plugin-list"];
-                        if (e != null) {
-                            foreach (XmlElement plugin in e.ChildNodes) {
+                        XmlElement pluginList = element["conn"]["plugin-list"];
+                        if (pluginList != null) {
+                            foreach (XmlElement plugin in pluginList.ChildNodes) {
                                 string name = plugin.Attributes["plugin"].Value;
                                 plugins.Add(name);
                                 IPluginData data = null;
@@ -137,9 +137,9 @@ namespace MilaRo {
                                 if (plugin.ChildNodes.Count > 0) {
                                     if (!myPluginData.ContainsKey(name) || myPluginData[name] == null) {
                                         //This plugin instance doesn't exist so create it first
-                                        IPlugin i = SendPluginInterfaceRequest(name);
-                                        if (i != null) {
-                                            data = i.CreatePluginData(int.Parse(myName.Replace("thread", "")));
+                                        IPlugin pluginInterface = SendPluginInterfaceRequest(name);
+                                        if (pluginInterface != null) {
+                                            data = pluginInterface.CreatePluginData(int.Parse(myName.Replace("thread", "")));
                                             myPluginData[name] = data;
                                         }
 
@@ -189,8 +189,8 @@ namespace MilaRo {
             }
         }
 
-        internal void AttachPluginRequestHandler(PluginRequestHandler p) {
-            myPluginRequestHandler = p;
+        internal void AttachPluginRequestHandler(PluginRequestHandler handler) {
+            myPluginRequestHandler = handler;
         }
 
         internal void DetachPluginRequestHandler() {

@@ -222,39 +222,39 @@ namespace MilaRo
 			switch (msg.Code)
 			{
 				case WatchCodes.Create:
-					Thread ctemp = Add(msg.Document.DocumentElement.ChildNodes[0] as XmlElement);
-					OnThreadCreated(new ThreadEventArgs(ctemp));
+					Thread created = Add(msg.Document.DocumentElement.ChildNodes[0] as XmlElement);
+					OnThreadCreated(new ThreadEventArgs(created));
 					break;
 
 				case WatchCodes.Destroy:
 					// Destroy and data events name the thread by number in the message, not in the
 					// XML body.
-					Thread dtemp = this.SendObjectRequest("thread" + msg.Thread);
+					Thread destroyed = this.SendObjectRequest("thread" + msg.Thread);
 
-					if (dtemp != null)
+					if (destroyed != null)
 					{
-						((IHintLoadable)dtemp).LoadFromCachedXml(msg.Document.DocumentElement.ChildNodes[0] as XmlElement);
+						((IHintLoadable)destroyed).LoadFromCachedXml(msg.Document.DocumentElement.ChildNodes[0] as XmlElement);
 						// The final state is loaded and announced before removal, so handlers
 						// still see a registered thread.
-						OnThreadDestroyed(new ThreadDestroyedEventArgs(dtemp.Name, dtemp));
-						Remove(dtemp);
+						OnThreadDestroyed(new ThreadDestroyedEventArgs(destroyed.Name, destroyed));
+						Remove(destroyed);
 					}
 					break;
 
 				case WatchCodes.Data:
-					Thread dd = SendObjectRequest("thread" + msg.Thread);
-					if (dd != null)
+					Thread changed = SendObjectRequest("thread" + msg.Thread);
+					if (changed != null)
 					{
-						((IHintLoadable)dd).LoadFromCachedXml(msg.Document.DocumentElement.ChildNodes[0] as XmlElement);
-						OnThreadChanged(new ThreadEventArgs(dd));
+						((IHintLoadable)changed).LoadFromCachedXml(msg.Document.DocumentElement.ChildNodes[0] as XmlElement);
+						OnThreadChanged(new ThreadEventArgs(changed));
 					}
 					break;
 			}
 		}
 
-		internal void AttachPluginRequestHandler(PluginRequestHandler p)
+		internal void AttachPluginRequestHandler(PluginRequestHandler handler)
 		{
-			myPluginRequestHandler = p;
+			myPluginRequestHandler = handler;
 		}
 
 		internal void DetachPluginRequestHandler()

@@ -77,32 +77,23 @@ namespace MilaRo
 		
 		public void Remove(Watch instance)
 		{
-			ServerResponseHandler handler = null;
 			try
 			{
-				string watchname = instance.Name.Replace("watch", "");
-				string cmdstr = String.Format("watch destroy {0}", watchname);
+				string cmdstr = String.Format("watch destroy {0}", instance.Name.Replace("watch", ""));
 
-				if(handler == null)
-				{
-					handler = new ServerResponseHandler(
-						delegate(object sender, ServerRequestArgs e)
-						{
-							// The unregister handler is notified before the watch leaves the list,
-							// so it can still look the watch up.
-							WatchUnregister(this, new WatchRegisterArgs(instance));
-							InternalList.Remove(instance.Name);
-							SendObjectUnregister(instance.Name, instance);
-						});
-				}
+				ServerResponseHandler handler = new ServerResponseHandler(
+					delegate(object sender, ServerRequestArgs e)
+					{
+						// The unregister handler is notified before the watch leaves the list,
+						// so it can still look the watch up.
+						WatchUnregister(this, new WatchRegisterArgs(instance));
+						InternalList.Remove(instance.Name);
+						SendObjectUnregister(instance.Name, instance);
+					});
 
 				SendServerRequest(cmdstr, handler);
 			}
-			catch (Exception)
-			{
-				// The failure passes on to the caller, once the handler is detached below.
-				throw;
-			}
+			// A failure passes on to the caller, once the handler is detached below.
 			finally
 			{
 				// The request handler is detached whether or not the destroy command succeeded, so
