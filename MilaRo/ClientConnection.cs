@@ -519,7 +519,7 @@ namespace MilaRo
 
 		private bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
 		{
-			return ((sslPolicyErrors == System.Net.Security.SslPolicyErrors.None) ? true : false);
+			return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
 		}
 
 

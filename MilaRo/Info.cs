@@ -106,10 +106,10 @@ namespace MilaRo {
 				SendServerRequest("info", delegate(object sender, ServerRequestArgs e) {
 					((IHintLoadable)this).LoadFromCachedXml(e.Response.Document.DocumentElement);
 				});
-			} catch(MilaRoException sax) {
+			} catch(MilaRoException ex) {
 				// Return code 2 clears the cached identity fields instead of throwing; uptime,
 				// timestamps and features keep their old values.
-				if (sax.Response.Header.ReturnCode == 2) {
+				if (ex.Response.Header.ReturnCode == 2) {
 					myVersion = null;
 					myUser = null;
 					myUsers = 0;

@@ -59,7 +59,7 @@ namespace MilaRo
         /// <summary>
         /// True if the message is an event message.
         /// </summary>
-        public bool isEvent { get { return (mHeader.EventSequence == null ? false : true); } }
+        public bool isEvent { get { return mHeader.EventSequence != null; } }
 
         /// <summary>
         /// Returns the transaction id.

@@ -9,14 +9,14 @@ namespace MilaRo {
     /// thread dropping stale entries.
     /// </summary>
     public class Statistics : MilaRoObjectBase {
-        private static DateTime Era = new DateTime(1970, 1, 1);
+        private static DateTime UnixEpoch = new DateTime(1970, 1, 1);
 
         public static DateTime ConvertFromUnixTimestamp(int timestamp) {
-            return Era.AddSeconds(double.Parse(timestamp.ToString()));
+            return UnixEpoch.AddSeconds(timestamp);
         }
 
         public static int ConvertToUnixTimestamp(DateTime date) {
-            return (int)(date.ToUniversalTime() - Era).TotalSeconds;
+            return (int)(date.ToUniversalTime() - UnixEpoch).TotalSeconds;
         }
 
         public virtual void DispatchWatchEvent(WatchEventArgs e) {
@@ -40,9 +40,9 @@ namespace MilaRo {
                     }
                 }
 
-                foreach (string var in variables) {
+                foreach (string variable in variables) {
                     foreach (StatisticsData stats in result) {
-                        stats[var] = (ulong)1;
+                        stats[variable] = 1;
                     }
                 }
             }
@@ -53,13 +53,13 @@ namespace MilaRo {
 
         protected internal Statistics() {
             myItems = new SortedDictionary<string, StatisticsData>();
-            myRecicleCache = new System.Threading.Thread(ClearOldStats);
-            myRecicleCache.Name = "Clear Old Stats in Statistics";
-            myRecicleCache.IsBackground = true;
-            myRecicleCache.Start();
+            myCacheCleaner = new System.Threading.Thread(ClearOldStats);
+            myCacheCleaner.Name = "Clear Old Stats in Statistics";
+            myCacheCleaner.IsBackground = true;
+            myCacheCleaner.Start();
         }
 
-        System.Threading.Thread myRecicleCache;
+        System.Threading.Thread myCacheCleaner;
 
         public string[] Keys {
             get {
@@ -83,22 +83,22 @@ namespace MilaRo {
         /// the cache is locked against callers that add to it meanwhile.
         /// </summary>
         private void ClearOldStats() {
-            List<string>OldStats = new List<string>();
+            List<string> oldStats = new List<string>();
             System.Threading.Thread.Sleep(15 * 60 * 1000);
             while (true) {
                 lock (myItems) {
                     foreach (string key in myItems.Keys) {
                         if (myItems[key].Timestamp == 0 || (ConvertToUnixTimestamp(DateTime.Now) - myItems[key].Timestamp) > 30 * 60) {
                             //It has to be old so put it away for now
-                            OldStats.Add(key);
+                            oldStats.Add(key);
                         }
                     }
-                    foreach (string key in OldStats) {
+                    foreach (string key in oldStats) {
                         myItems.Remove(key);
                     }
                 }
 
-                OldStats.Clear();
+                oldStats.Clear();
 
                 System.Threading.Thread.Sleep(15 * 60 * 1000);
             }
@@ -115,7 +115,7 @@ namespace MilaRo {
             lock (myItems) {
                 myItems.Clear();
             }
-            myRecicleCache.Abort();
+            myCacheCleaner.Abort();
         }
 
         protected virtual StatisticsData GetAggregatedData(DateTime start, DateTime end) {
@@ -133,10 +133,10 @@ namespace MilaRo {
                 result = cached;
             } else {
                 // An empty start or end leaves its side of the key blank, e.g. ":1700000000".
-                string s = string.Format("list " + (PluginNamespace != null ? PluginNamespace + ":" : "") + "stats* 0 {0} 1", key);
+                string command = string.Format("list " + (PluginNamespace != null ? PluginNamespace + ":" : "") + "stats* 0 {0} 1", key);
                 // waitForCommit keeps the handler from running in a transaction until the commit
                 // sends the request.
-                SendServerRequest(s,
+                SendServerRequest(command,
                     delegate(object sender, ServerRequestArgs e) {
                         if (e.Response.Document.DocumentElement != null && e.Response.Document.DocumentElement["persisted-statistics"] != null) {
                             foreach (XmlElement persisted in e.Response.Document.DocumentElement["persisted-statistics"].ChildNodes) {

@@ -76,13 +76,13 @@ namespace MilaRo
 		{
 			get {
 				// A missing name reads as zero and is never added, yet the timestamp still moves.
-				ulong rval = 0;
+				ulong value = 0;
 				if (myStats.ContainsKey(name))
 				{
-					rval = myStats[name];
+					value = myStats[name];
 				}
 				UpdateTimeStamp();
-				return rval;
+				return value;
 			}
 			set {
 				// The setter accumulates rather than replaces: setting 5 then 3 on one name leaves
@@ -136,12 +136,12 @@ namespace MilaRo
 		
 		IEnumerator<string> IEnumerable<string>.GetEnumerator()
 		{
-			return (IEnumerator<string>)myStats.Keys.GetEnumerator();
+			return myStats.Keys.GetEnumerator();
 		}
 		
 		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
 		{
-			return (System.Collections.IEnumerator)myStats.Keys.GetEnumerator();
+			return myStats.Keys.GetEnumerator();
 		}
 
 		void IHintLoadable.LoadFromCachedXml(XmlElement element)

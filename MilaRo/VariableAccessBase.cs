@@ -30,8 +30,7 @@ namespace MilaRo {
         /// </summary>
         public bool PersistStatistics  {
             get  {
-                int rawValue = GetValue<int>("persist-statistics");
-                return !(rawValue == 0);
+                return GetValue<int>("persist-statistics") != 0;
             }
 
             set {
@@ -71,8 +70,7 @@ namespace MilaRo {
 
         public bool BlackboardAutoSave {
             get {
-                int rawValue = GetValue<int>("blackboard-autosave");
-                return !(rawValue == 0);
+                return GetValue<int>("blackboard-autosave") != 0;
             }
 
             set {
@@ -82,8 +80,7 @@ namespace MilaRo {
 
         public bool BlackboardSaveOnExit {
             get {
-                int rawValue = GetValue<int>("blackboard-save-on-exit");
-                return !(rawValue == 0);
+                return GetValue<int>("blackboard-save-on-exit") != 0;
             }
 
             set {
@@ -142,9 +139,7 @@ namespace MilaRo {
                 return;
             }
 
-            string timeModifier = "";
-
-            string varModifier = varType + timeModifier;
+            string varModifier = varType;
             if (varModifier != "") {
                 varModifier += "/";
             }
@@ -231,15 +226,15 @@ namespace MilaRo {
         /// Strips one pair of surrounding double quotes; a lone quote character is also reduced to
         /// empty.
         /// </summary>
-        private string Unquote(string p) {
-            if (p != null && p != "" && p.Substring(0, 1) == "\"" && p.Substring(p.Length - 1, 1) == "\"") {
-                return p.Substring(1, p.Length - 2);
+        private string Unquote(string value) {
+            if (value != null && value != "" && value.Substring(0, 1) == "\"" && value.Substring(value.Length - 1, 1) == "\"") {
+                return value.Substring(1, value.Length - 2);
             }
-            return p;
+            return value;
         }
 
-        private string Quote(string p) {
-            return "\"" + p + "\"";
+        private string Quote(string value) {
+            return "\"" + value + "\"";
         }
     }
 }
