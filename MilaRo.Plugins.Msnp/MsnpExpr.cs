@@ -20,8 +20,7 @@ namespace MilaRo.Plugins.Msnp {
         /// Each cached relation item wraps its expression data in its first child element.
         /// </summary>
         protected override IRelationObjectData CreateDataInstance(System.Xml.XmlElement item) {
-            MsnpExprData ped = new MsnpExprData(item.ChildNodes[0] as System.Xml.XmlElement);
-            return ped;
+            return new MsnpExprData(item.ChildNodes[0] as System.Xml.XmlElement);
         }
 
         /// <summary>

@@ -106,8 +106,7 @@ namespace MilaRo.Plugins.Msnp
 
             // A missing type attribute gives "", and Enum.Parse then throws ArgumentException.
             // Matching on type names is case-insensitive.
-            string ExprTypeStr = this.Node.GetAttribute("type");
-            this.SetType(ExprTypeStr);
+            this.SetType(this.Node.GetAttribute("type"));
 
             foreach (XmlNode testNode in this.Node.ChildNodes) {
                 // Child elements whose names parse as a modifier set the matching flag. Names that
@@ -162,15 +161,15 @@ namespace MilaRo.Plugins.Msnp
             StringBuilder result = new StringBuilder();
 
             result.Append("/" + this.Literal + "/");
-            char temp = TypeToChar(this.Type);
-            if (temp != 'Z') {
-                result.Append(temp);
+            char letter = TypeToChar(this.Type);
+            if (letter != 'Z') {
+                result.Append(letter);
             }
 
             foreach (ExprModifier modifier in this.ExprModifiers) {
-                temp = ModifierToChar(modifier);
-                if (temp != 'Z') {
-                    result.Append(temp);
+                letter = ModifierToChar(modifier);
+                if (letter != 'Z') {
+                    result.Append(letter);
                 }
             }
 
@@ -196,9 +195,7 @@ namespace MilaRo.Plugins.Msnp
         }
 
         private void SetType(string type) {
-            ExprType result = (ExprType)Enum.Parse(typeof(ExprType), type, true);
-
-            this.Type = result;
+            this.Type = (ExprType)Enum.Parse(typeof(ExprType), type, true);
         }
 
         /// <summary>

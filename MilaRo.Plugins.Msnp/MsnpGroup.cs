@@ -53,7 +53,7 @@ namespace MilaRo.Plugins.Msnp
             get
             {
                 // Can return null when the name does not resolve to an object.
-                return SendObjectRequest((string)myItems[index]) as MsnpObjectBase;
+                return SendObjectRequest(myItems[index]) as MsnpObjectBase;
             }
         }
 
@@ -111,16 +111,14 @@ namespace MilaRo.Plugins.Msnp
         /// </summary>
         public void Remove(int index)
         {
-            base.Delete((string)myItems[index]);
+            base.Delete(myItems[index]);
             if (!IsAttached)
                 myItems.RemoveAt(index);
         }
 
         public override bool NotifyObjectRename(string oldName, string newName)
         {
-            bool hasChange = false;
-
-            hasChange = base.NotifyObjectRename(oldName, newName);
+            bool hasChange = base.NotifyObjectRename(oldName, newName);
 
             for (int i = 0; i < myItems.Count; i++)
             {
@@ -167,11 +165,11 @@ namespace MilaRo.Plugins.Msnp
             List<MsnpObjectBase> items = new List<MsnpObjectBase>();
 
             // Names that no longer resolve are skipped, so the count seen can be lower than Count.
-            foreach (string guid in myItems)
+            foreach (string name in myItems)
             {
-                MsnpObjectBase n = SendObjectRequest(guid) as MsnpObjectBase;
-                if (n != null)
-                    items.Add(n);
+                MsnpObjectBase member = SendObjectRequest(name) as MsnpObjectBase;
+                if (member != null)
+                    items.Add(member);
             }
 
             return items.GetEnumerator();

@@ -22,17 +22,17 @@ namespace MilaRo.Plugins.Msnp {
         public void Add(MsnpImBitmapData data) {
             string raw = data.ToString();
             foreach (string flag in raw.Split(',')) {
-                string tmp = flag.Trim();
+                string name = flag.Trim();
 
                 // None and Default are not flags and are never sent.
-                if (tmp.ToLower() == "none" || tmp.ToLower() == "default") continue;
+                if (name.ToLower() == "none" || name.ToLower() == "default") continue;
 
-                AddLiteral(tmp);
+                AddLiteral(name);
 
                 if (!IsAttached) {
                     MsnpRelationEntry relation = new MsnpRelationEntry();
                     MsnpImBitmapData bitmapData = new MsnpImBitmapData();
-                    bitmapData.ACL = (MsnpImBitmapType)Enum.Parse(typeof(MsnpImBitmapType), tmp.Trim(), true);
+                    bitmapData.ACL = (MsnpImBitmapType)Enum.Parse(typeof(MsnpImBitmapType), name, true);
                     relation.Data = bitmapData;
 
                     myEntries.Add(relation);
@@ -45,15 +45,15 @@ namespace MilaRo.Plugins.Msnp {
         /// </summary>
         public void Remove(MsnpImBitmapData data) {
             foreach (string flag in data.ToString().Split(',')) {
-                string tmp = flag.Trim();
+                string name = flag.Trim();
 
                 // None and Default are not flags and are never sent.
-                if (tmp == "" || tmp.ToLower() == "none" || tmp.ToLower() == "default") continue;
+                if (name == "" || name.ToLower() == "none" || name.ToLower() == "default") continue;
 
-                DeleteLiteral(tmp);
+                DeleteLiteral(name);
 
                 if (!IsAttached) {
-                    MsnpImBitmapType acl = (MsnpImBitmapType)Enum.Parse(typeof(MsnpImBitmapType), tmp, true);
+                    MsnpImBitmapType acl = (MsnpImBitmapType)Enum.Parse(typeof(MsnpImBitmapType), name, true);
                     MsnpRelationEntry relation =
                         myEntries.Find(delegate(MsnpRelationEntry item) {
                         // Bitmap entries are compared by exact flag value; other entries are compared
@@ -61,7 +61,7 @@ namespace MilaRo.Plugins.Msnp {
                         if (item.Data is MsnpImBitmapData) {
                             return ((MsnpImBitmapData)item.Data).ACL == acl;
                         } else {
-                            return item.Data.ToString() == tmp;
+                            return item.Data.ToString() == name;
                         }
                     });
 
@@ -102,7 +102,7 @@ namespace MilaRo.Plugins.Msnp {
         /// The flag data is the first child element of each cached item.
         /// </summary>
         protected override IRelationObjectData CreateDataInstance(System.Xml.XmlElement item) {
-            MsnpImBitmapData imbd = new MsnpImBitmapData(item.ChildNodes[0] as System.Xml.XmlElement);
-            return imbd;
-        }   }
+            return new MsnpImBitmapData(item.ChildNodes[0] as System.Xml.XmlElement);
+        }
+    }
 }

@@ -6,9 +6,9 @@ namespace MilaRo.Plugins.Msnp {
     /// A set of messaging-permission flags held as one enum value.
     /// </summary>
     public class MsnpImBitmapData : IRelationObjectData {
-        private MsnpImBitmapType DataACL;
+        private MsnpImBitmapType myAcl;
 
-        public MsnpImBitmapData() : this((System.Xml.XmlElement)null) { }
+        public MsnpImBitmapData() : this(null) { }
         public MsnpImBitmapData(System.Xml.XmlElement Node) {
             // Starts at Default, so a null node yields empty data.
             this.ACL = MsnpImBitmapType.Default;
@@ -21,18 +21,16 @@ namespace MilaRo.Plugins.Msnp {
                 string acl = Node.InnerText;
                 // The parse is case-insensitive and accepts comma-separated names; unknown names
                 // throw.
-                MsnpImBitmapType a2 = (MsnpImBitmapType)Enum.Parse(typeof(MsnpImBitmapType), acl, true);
-
-                this.ACL = a2;
+                this.ACL = (MsnpImBitmapType)Enum.Parse(typeof(MsnpImBitmapType), acl, true);
             }
         }
 
         public MsnpImBitmapType ACL {
             get {
-                return DataACL;
+                return myAcl;
             }
             set {
-                DataACL = value;
+                myAcl = value;
             }
         }
 
@@ -46,19 +44,17 @@ namespace MilaRo.Plugins.Msnp {
             }
 
             List<string> flags = new List<string>();
-            foreach (MsnpImBitmapType mibt in Enum.GetValues(typeof(MsnpImBitmapType))) {
+            foreach (MsnpImBitmapType flag in Enum.GetValues(typeof(MsnpImBitmapType))) {
                 // None and Default are excluded, so only real flags are listed.
-                if (mibt != MsnpImBitmapType.Default
-                    && mibt != MsnpImBitmapType.None
-                    && (ACL & mibt) == mibt) {
+                if (flag != MsnpImBitmapType.Default
+                    && flag != MsnpImBitmapType.None
+                    && (ACL & flag) == flag) {
 
-                    flags.Add(mibt.ToString().ToLower());
+                    flags.Add(flag.ToString().ToLower());
                 }
             }
 
-            string ret = String.Join(",", flags.ToArray());
-
-            return ret;
+            return String.Join(",", flags.ToArray());
         }
     }
 }

@@ -29,7 +29,7 @@ namespace MilaRo.Plugins.Msnp
         private List<MsnpNodeEntry> myItems;
         private MsnpRelationCollection myRelationList;
 
-        public MsnpNode() : this((string)null) {
+        public MsnpNode() : this(null) {
         }
 
         public MsnpNode(string name)
@@ -178,10 +178,10 @@ namespace MilaRo.Plugins.Msnp
 
             // Example: "/a/b" gives parent "/a". A path such as "/b" or "b" has no slash after
             // position 0, so the parent becomes "/".
-            int dot = instance.Name.LastIndexOf("/");
+            int slash = instance.Name.LastIndexOf("/");
             string parent = "";
-            if (dot > 0) {
-                parent = instance.Name.Substring(0, dot);
+            if (slash > 0) {
+                parent = instance.Name.Substring(0, slash);
             }
 
             if (parent == "") {
@@ -209,9 +209,7 @@ namespace MilaRo.Plugins.Msnp
         }
 
         public override bool NotifyObjectRename(string oldName, string newName) {
-            bool modified = false;
-
-            modified = base.NotifyObjectRename(oldName, newName);
+            bool modified = base.NotifyObjectRename(oldName, newName);
 
             foreach (MsnpNodeEntry entry in this.myItems) {
                 // The entry itself or a path below it is renamed, so renaming "/a" rewrites "/a"

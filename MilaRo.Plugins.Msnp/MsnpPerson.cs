@@ -36,12 +36,9 @@ namespace MilaRo.Plugins.Msnp {
         /// <summary>
         /// Unix epoch used to build second-based timestamps for statistics requests.
         /// </summary>
-        private static readonly DateTime Era = new DateTime(1970, 1, 1);
+        private static readonly DateTime UnixEpoch = new DateTime(1970, 1, 1);
 
-        /// <summary>
-        /// The cast picks the string constructor rather than the two-argument one.
-        /// </summary>
-        public MsnpPerson() : this((string)null) { }
+        public MsnpPerson() : this(null) { }
         public MsnpPerson(string name) : base(name) {
             myRelationList = null;
             mySupers = new List<string>();
@@ -552,17 +549,15 @@ namespace MilaRo.Plugins.Msnp {
         /// changed.
         /// </summary>
         public override bool NotifyObjectRename(string oldName, string newName) {
-            bool ret = false;
-
-            ret = base.NotifyObjectRename(oldName, newName);
+            bool modified = base.NotifyObjectRename(oldName, newName);
             for (int i = 0; i < mySupers.Count; i++) {
                 if (mySupers[i] == oldName) {
                     mySupers[i] = newName;
-                    ret = true;
+                    modified = true;
                 }
             }
 
-            return ret;
+            return modified;
         }
 
         /// <summary>
@@ -572,17 +567,17 @@ namespace MilaRo.Plugins.Msnp {
         public StatisticsData GetAggregatedData(DateTime tsStart, DateTime tsEnd) {
             if (myStatisticsCache == null) myStatisticsCache = new Dictionary<string, StatisticsData>();
 
-            string stmp = "";
+            string range = "";
             if (tsStart != DateTime.MinValue) {
-                stmp = GetTimestampFor(tsStart).ToString();
+                range = GetTimestampFor(tsStart).ToString();
             }
-            stmp += ":";
+            range += ":";
             if (tsEnd != DateTime.MinValue) {
-                stmp += GetTimestampFor(tsEnd).ToString();
+                range += GetTimestampFor(tsEnd).ToString();
             }
 
             // The cache key combines the name and the range, so each range is cached separately.
-            string key = this.Name + "-" + stmp;
+            string key = this.Name + "-" + range;
 
             if (myStatisticsCache.ContainsKey(key)) {
                 return myStatisticsCache[key];
@@ -590,14 +585,14 @@ namespace MilaRo.Plugins.Msnp {
 
             // An open transaction is committed before the synchronous request and reopened
             // afterwards.
-            bool intransact = InTransaction;
-            if (intransact) CommitTransaction();
+            bool inTransaction = InTransaction;
+            if (inTransaction) CommitTransaction();
 
             StatisticsData data = new StatisticsData();
 
             // The final true argument makes the request wait for the response, so data is filled
             // before it is returned.
-            SendServerRequest("serialize {0} with-statistics 0 " + stmp + " 1", delegate(object sender, ServerRequestArgs e) {
+            SendServerRequest("serialize {0} with-statistics 0 " + range + " 1", delegate(object sender, ServerRequestArgs e) {
                 // return statistics data
                 if (e.Response.Document.DocumentElement["statistics"] != null) {
                     if (e.Response.Document.DocumentElement["statistics"]["persisted-statistics"] != null) {
@@ -611,7 +606,7 @@ namespace MilaRo.Plugins.Msnp {
                 }
             }, true);
 
-            if (intransact) BeginTransaction();
+            if (inTransaction) BeginTransaction();
 
             if (tsStart != DateTime.MinValue && tsEnd < DateTime.MinValue) {
                 myStatisticsCache[key] = data;
@@ -620,7 +615,7 @@ namespace MilaRo.Plugins.Msnp {
         }
 
         private long GetTimestampFor(DateTime date) {
-            return (int)(date.ToUniversalTime() - Era).TotalSeconds;
+            return (int)(date.ToUniversalTime() - UnixEpoch).TotalSeconds;
         }
     }
 }

@@ -178,48 +178,48 @@ namespace MilaRo.Plugins.Msnp
             for (int i = 0; i < nodes.Count; i++)
             {
                 XmlElement el = (XmlElement)nodes[i];
-                MsnpRelation o = null;
+                MsnpRelation relation = null;
                 foreach (MsnpRelation r in toDelete)
                 {
                     // Throws if an element has no uid attribute.
                     if (r.Name == el.Attributes["uid"].Value)
                     {
-                        o = r;
+                        relation = r;
                         break;
                     }
                 }
-                if (o == null)
+                if (relation == null)
                 {
-                    o = new MsnpRelation(myContainer);
+                    relation = new MsnpRelation(myContainer);
 
-                    AttachHandlers(o);
+                    AttachHandlers(relation);
 
-                    ((IHintLoadable)o).LoadFromCachedXml(el);
+                    ((IHintLoadable)relation).LoadFromCachedXml(el);
                     // The index follows node order, so positions match the server's list after
                     // every reload.
-                    o.SetIndex(i);
+                    relation.SetIndex(i);
 
-                    myItems.Add(o);
+                    myItems.Add(relation);
                 }
                 else
                 {
-                    ((IHintLoadable)o).LoadFromCachedXml(el);
-                    o.SetIndex(i);
+                    ((IHintLoadable)relation).LoadFromCachedXml(el);
+                    relation.SetIndex(i);
 
-                    myItems.Add(o);
+                    myItems.Add(relation);
 
                     // Matched relations are taken out, so whatever remains at the end is stale and
                     // gets released.
-                    toDelete.Remove(o);
+                    toDelete.Remove(relation);
                 }
             }
 
             if (toDelete.Count > 0)
             {
-                foreach (MsnpRelation del in toDelete)
+                foreach (MsnpRelation stale in toDelete)
                 {
-                    del.Cleanup();
-                    del.DetachServerRequestHandler();
+                    stale.Cleanup();
+                    stale.DetachServerRequestHandler();
                 }
             }
 
@@ -236,10 +236,8 @@ namespace MilaRo.Plugins.Msnp
 
         public override bool NotifyObjectRename(string oldName, string newName)
         {
-            bool hasChanges = false;
-
-            // Assigned first so the base result is not lost; later checks only OR into it.
-            hasChanges = base.NotifyObjectRename(oldName, newName);
+            // The base result comes first; later checks only OR into it.
+            bool hasChanges = base.NotifyObjectRename(oldName, newName);
 
             if (myContainer == oldName)
             {

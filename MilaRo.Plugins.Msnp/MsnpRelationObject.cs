@@ -53,9 +53,7 @@ namespace MilaRo.Plugins.Msnp
         /// types the "as string" check yields null and they are skipped.
         /// </summary>
         public override bool NotifyObjectRename(string oldName, string newName) {
-            bool modified = false;
-
-            modified = base.NotifyObjectRename(oldName, newName);
+            bool modified = base.NotifyObjectRename(oldName, newName);
 
             for (int i = 0; i < this.myEntries.Count; ++i) {
                 if (myEntries[i].Type == "indirect" || myEntries[i].Type == "weak") {
