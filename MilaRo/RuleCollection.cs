@@ -187,10 +187,7 @@ namespace MilaRo {
 						}
 					}
 				}
-				InternalList.Clear();
-				foreach (Rule r in array) {
-					InternalList.Add(r.Name, r);
-				}
+				RebuildKeys();
 			});
 		}
 
