@@ -310,19 +310,26 @@ namespace MilaRo
 				{
 					outputMessage += "\r\n";
 				}
-				byte[] outputBytes = ServerEncoding.GetBytes(outputMessage);
-				if (myOutputBuffer.Length > 0)
-				{
-					byte[] buffer = new byte[myOutputBuffer.Length + outputBytes.Length];
-					Array.Copy(myOutputBuffer, 0, buffer, 0, myOutputBuffer.Length);
-					Array.Copy(outputBytes, 0, buffer, myOutputBuffer.Length, outputBytes.Length);
-					myOutputBuffer = buffer;
-				}
-				else
-				{
-					myOutputBuffer = outputBytes;
-				}
+				AppendOutput(ServerEncoding.GetBytes(outputMessage));
 				return transactionID;
+			}
+		}
+
+		/// <summary>
+		/// Appends bytes to the output buffer that the worker writes; callers hold mySyncRoot.
+		/// </summary>
+		private void AppendOutput(byte[] outputBytes)
+		{
+			if (myOutputBuffer.Length > 0)
+			{
+				byte[] buffer = new byte[myOutputBuffer.Length + outputBytes.Length];
+				Array.Copy(myOutputBuffer, 0, buffer, 0, myOutputBuffer.Length);
+				Array.Copy(outputBytes, 0, buffer, myOutputBuffer.Length, outputBytes.Length);
+				myOutputBuffer = buffer;
+			}
+			else
+			{
+				myOutputBuffer = outputBytes;
 			}
 		}
 		
@@ -332,10 +339,7 @@ namespace MilaRo
 			lock(mySyncRoot)
 			{
 				int transactionID = Send(Plugin, Message + " " + Data.Length.ToString() + "\r\n", true);
-				byte[] buffer = new byte[myOutputBuffer.Length + Data.Length];
-				Array.Copy(myOutputBuffer, 0, buffer, 0, myOutputBuffer.Length);
-				Array.Copy(Data, 0, buffer, myOutputBuffer.Length, Data.Length);
-				myOutputBuffer = buffer;
+				AppendOutput(Data);
 				return transactionID;
 			}
 		}
