@@ -33,11 +33,6 @@ namespace MilaRo.Plugins.Msnp {
         private List<string> myBackreferences;
         private Dictionary<string, StatisticsData> myStatisticsCache;
 
-        /// <summary>
-        /// Unix epoch used to build second-based timestamps for statistics requests.
-        /// </summary>
-        private static readonly DateTime UnixEpoch = new DateTime(1970, 1, 1);
-
         public MsnpPerson() : this(null) { }
         public MsnpPerson(string name) : base(name) {
             myRelationList = null;
@@ -569,11 +564,11 @@ namespace MilaRo.Plugins.Msnp {
 
             string range = "";
             if (tsStart != DateTime.MinValue) {
-                range = GetTimestampFor(tsStart).ToString();
+                range = Statistics.ConvertToUnixTimestamp(tsStart).ToString();
             }
             range += ":";
             if (tsEnd != DateTime.MinValue) {
-                range += GetTimestampFor(tsEnd).ToString();
+                range += Statistics.ConvertToUnixTimestamp(tsEnd).ToString();
             }
 
             // The cache key combines the name and the range, so each range is cached separately.
@@ -612,10 +607,6 @@ namespace MilaRo.Plugins.Msnp {
                 myStatisticsCache[key] = data;
             }
             return data;
-        }
-
-        private long GetTimestampFor(DateTime date) {
-            return (int)(date.ToUniversalTime() - UnixEpoch).TotalSeconds;
         }
     }
 }

@@ -17,7 +17,6 @@ namespace MilaRo {
         private string[] myPlugins;
         private int myId;
         private int myCreation;
-        private static DateTime UnixEpoch = new DateTime(1970, 1, 1);
         private PluginRequestHandler myPluginRequestHandler;
 
         public Thread() {
@@ -77,7 +76,7 @@ namespace MilaRo {
         /// </summary>
         public DateTime Creation {
             get {
-                return (UnixEpoch + new TimeSpan(0, 0, myCreation)).ToLocalTime();
+                return Statistics.ConvertFromUnixTimestamp(myCreation).ToLocalTime();
             }
         }
 
